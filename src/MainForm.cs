@@ -13,6 +13,12 @@ namespace MacEdit
             SegOrder = 6,
         }
 
+        public enum ESegmentOrderType
+        {
+            Virtual = 0,
+            Real = 1,
+        }
+
         private delegate void PlayBurnSegmentCallback(int iAction);
     }
 }

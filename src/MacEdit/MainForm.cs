@@ -185,7 +185,7 @@ namespace MacEdit
 						return false;
 					}
 
-					if (Seg.m_eCompensation == ESegDrawingCompensation.None  &&  Seg.m_bFlame)
+					if (Seg.m_eCompensation == ECompensation.None  &&  Seg.m_bFlame)
 					{
 						if (MessageBox.Show(MacEditConst.GetString("_WarnCompensationMsg"),
 											MacEditConst.GetString("_WarnCompensation"),

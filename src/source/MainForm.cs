@@ -23,6 +23,9 @@ namespace MacroEvaluator
 
         Segment = 0x0300,
 
+        AnyObject = 0x03F0,         // graphic objects and segments
+        AllDefinition = 0x03F3,     // every element
+
         AttribDist = 0x1000,
         AttribAng = 0x2000,
 

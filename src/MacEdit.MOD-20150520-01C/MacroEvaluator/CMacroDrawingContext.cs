@@ -149,7 +149,7 @@ namespace MacroEvaluator {
       if ((eFlags&EDrawingFlags.ShowVirtSegs) != 0) {
         eTypeFlags = EElemType.AnyObject;
       } else {
-        eTypeFlags = EElemType.AnyObject&~EElemType.VirtualSegment;
+        eTypeFlags = EElemType.AnyObject&~EElemType.VirtualSeg;
       }
 
       // Creating list of objects

@@ -12,6 +12,50 @@ namespace MacroEvaluator
 
 	//--------------------------------------
 
+	public struct SUnitDimension		// Unit dimension: exponents of length and angle
+	{
+		public EDimensionType m_eType;
+		public int m_iDist;
+		public int m_iAngle;
+
+		public SUnitDimension(EDimensionType eType, int iDist, int iAngle)
+		{
+			m_eType = eType;
+			m_iDist = iDist;
+			m_iAngle = iAngle;
+		}
+
+		public void Set(EDimensionType eType, int iDist, int iAngle)
+		{
+			m_eType = eType;
+			m_iDist = iDist;
+			m_iAngle = iAngle;
+		}
+
+		public void Clear()
+		{
+			Set(EDimensionType.Unknown, 0, 0);
+		}
+
+		public bool CheckConformity(SUnitDimension Dim)
+		{
+			if (m_eType == EDimensionType.Unknown || Dim.m_eType == EDimensionType.Unknown)
+				return false;	// unknown conforms to nothing
+
+			if (m_eType == EDimensionType.Adaptive || Dim.m_eType == EDimensionType.Adaptive)
+				return true;	// adaptive conforms to any dimension
+
+			return (m_iDist == Dim.m_iDist && m_iAngle == Dim.m_iAngle);
+		}
+
+		public bool Equal(SUnitDimension Dim)
+		{
+			return (m_eType == Dim.m_eType && m_iDist == Dim.m_iDist && m_iAngle == Dim.m_iAngle);
+		}
+	}
+
+	//--------------------------------------
+
 	public class MacEditConst		// Macro Editor Constants
 	{
 			// for ADAPTIVE

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace MacEdit.Tests
+{
+	// Drives MainForm as the program wires it: its controls and handlers are private,
+	// so they are reached by name; message boxes are answered and their captions kept.
+	static class FormDriver
+	{
+		const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+		public static T Get<T>(object Obj, string sName)
+		{
+			return (T)Obj.GetType().GetField(sName, Any).GetValue(Obj);
+		}
+
+		public static object Call(object Obj, string sName, params object[] Args)
+		{
+			try
+			{
+				return Obj.GetType().GetMethod(sName, Any).Invoke(Obj, Args);
+			}
+			catch (TargetInvocationException ex)
+			{
+				throw ex.InnerException;
+			}
+		}
+
+		// Runs the action; every dialog it opens is answered with Res; returns the dialogs' captions.
+		public static List<string> Answering(DialogResult Res, Action Act)
+		{
+			List<string> Captions = new List<string>();
+			List<Form> Before = new List<Form>();
+			foreach (Form F in Application.OpenForms)
+				Before.Add(F);
+			Timer T = new Timer();
+			T.Interval = 50;
+			T.Tick += delegate
+			{
+				foreach (Form F in Application.OpenForms)
+				{
+					if (!Before.Contains(F) && F.Modal)
+					{
+						Captions.Add(F.Text);
+						F.DialogResult = Res;
+						F.Close();
+						break;
+					}
+				}
+			};
+			T.Start();
+			try
+			{
+				Act();
+			}
+			finally
+			{
+				T.Stop();
+				T.Dispose();
+			}
+			return Captions;
+		}
+	}
+}
