@@ -339,6 +339,7 @@ namespace MacEdit
 
 			SecondBox = GetSecondInputBox(InBox);
 
+			m_LastFocusedBox = InBox;
 			InBox.BackColor = Color.FromArgb(192,255,192);
 
 			if (SecondBox != null)
@@ -360,6 +361,7 @@ namespace MacEdit
 
 			SecondBox = GetSecondInputBox(InBox);
 
+			m_LastFocusedBox = null;
 			InBox.BackColor = Color.FromName("Window");
 
 			if (SecondBox != null)

@@ -138,7 +138,7 @@ namespace MacroEvaluator {
     }
 
     public int PhysDimension2MDC (double dDim) {
-      return (int)(m_dScale*dDim);
+      return (int)Math.Min(m_dScale*dDim, int.MaxValue);
     }
 
     public void Draw (EDrawingFlags eFlags) {
