@@ -121,6 +121,7 @@ namespace MacEdit
 				return;
 			}
 
+			DrawPanToolTip.SetToolTip(DrawPan, "");
 			ListHitElements(e.Location);
 			if (m_HitList.Count == 0)
 				return;
@@ -212,10 +213,14 @@ namespace MacEdit
 
 			ListHitElements(e.Location);
 
-			string	sTip = String.Join("\n", m_HitList.ConvertAll(Elem => Elem.GetDescription()).ToArray());
+			// no tooltip over the open menu
+			string	sTip = DrawPanPopupMenu.Visible ? "" : String.Join("\n", m_HitList.ConvertAll(Elem => Elem.GetDescription()).ToArray());
 
 			if (DrawPanToolTip.GetToolTip(DrawPan) != sTip)
+			{
+				DrawPanToolTip.Hide(DrawPan);
 				DrawPanToolTip.SetToolTip(DrawPan, sTip);
+			}
 		}
 
 		private void DrawPan_MouseUp(object sender, MouseEventArgs e)
@@ -225,6 +230,7 @@ namespace MacEdit
 
 		private void DrawPan_MouseLeave(object sender, EventArgs e)
 		{
+			DrawPanToolTip.Hide(DrawPan);
 			DrawPanToolTip.SetToolTip(DrawPan, "");
 			EndDrag();
 		}

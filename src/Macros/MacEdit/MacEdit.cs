@@ -2097,7 +2097,7 @@ namespace MacEdit
             resources.ApplyResources(this.SaveMacroDlg, "SaveMacroDlg");
             this.OpenImgDlg.DefaultExt = "jpg";
             resources.ApplyResources(this.OpenImgDlg, "OpenImgDlg");
-            this.DrawPanToolTip.AutoPopDelay = 0;
+            this.DrawPanToolTip.AutoPopDelay = 32767;
             this.DrawPanToolTip.InitialDelay = 500;
             this.DrawPanToolTip.ReshowDelay = 100;
             this.DrawPanToolTip.UseAnimation = false;
