@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -89,6 +88,8 @@ namespace MacEdit
 
 		private void DrawPan_MouseDown(object sender, MouseEventArgs e)
 		{
+			DrawPanToolTip.SetToolTip(DrawPan, "");
+
 			if (e.Button == MouseButtons.Middle)
 			{
 				if (Environment.TickCount - m_iLastMiddleClick <= SystemInformation.DoubleClickTime)
@@ -121,7 +122,6 @@ namespace MacEdit
 				return;
 			}
 
-			DrawPanToolTip.SetToolTip(DrawPan, "");
 			ListHitElements(e.Location);
 			if (m_HitList.Count == 0)
 				return;
@@ -230,7 +230,6 @@ namespace MacEdit
 
 		private void DrawPan_MouseLeave(object sender, EventArgs e)
 		{
-			DrawPanToolTip.Hide(DrawPan);
 			DrawPanToolTip.SetToolTip(DrawPan, "");
 			EndDrag();
 		}
