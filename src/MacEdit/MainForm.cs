@@ -502,6 +502,7 @@ namespace MacEdit
 
 		private void SaveMenuItem_Click(object sender, EventArgs e)
 		{
+			UpdateFromGeneralPageGUI();
 			if (m_MacEval.m_sFileName == "")
 			{
 				SaveAsMenuItem_Click(sender, e);
@@ -516,6 +517,7 @@ namespace MacEdit
 
 		private void SaveAsMenuItem_Click(object sender, EventArgs e)
 		{
+			UpdateFromGeneralPageGUI();
 			if (!CheckCompensation())
 				return;
 

@@ -44,8 +44,13 @@ namespace MacEdit.Tests
 					if (!Before.Contains(F) && F.Modal)
 					{
 						Captions.Add(F.Text);
-						F.DialogResult = Res;
-						F.Close();
+						if (Res == DialogResult.OK && F.AcceptButton != null)
+							F.AcceptButton.PerformClick();	// a file dialog: its Open / Save button
+						else
+						{
+							F.DialogResult = Res;
+							F.Close();
+						}
 						break;
 					}
 				}
