@@ -929,5 +929,216 @@ namespace MacEdit
 				ExpressionEd.Text = "";
 			}
 		}
+
+		private void AddExprBtn_Click(object sender, EventArgs e)
+		{
+			ListViewItem			LVI;
+			CancelEventArgs			CE = new CancelEventArgs();
+			string					sNewName;
+
+			// Check the old data
+			ExprNameEd_Validating(ExprNameEd, CE);
+
+			if (CE.Cancel)
+			{
+				ExprNameEd.Focus();
+				return;
+			}
+
+			CDependencyWatcher		DependWatch = new CDependencyWatcher(null);
+			CExpression				NewExpr;
+
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				sNewName = GenExprName();
+				NewExpr = new CExpression("", EExpressionType.Generic);
+			}
+			else
+			{
+				if (ExprNameEd.TextLength == 0)
+					sNewName = GenExprName();
+				else
+					sNewName = ExprNameEd.Text;
+
+				NewExpr = new CExpression(ExpressionEd.Text, EExpressionType.Generic);
+			}
+
+			NewExpr.m_sName = sNewName;
+
+			LVI = VarsView.Items.Add(sNewName);
+			LVI.SubItems.Add(NewExpr.m_sExpr);
+			LVI.Tag = NewExpr;
+
+			DependWatch.WatchChange(NewExpr, m_MacEval, m_MDC);
+			UpdateAffectedVarsViewItems(DependWatch.m_UpdateList);
+
+			m_MacEval.SetMacroModified();
+
+			VarsView.SelectedItems.Clear();
+			LVI.Selected = true;
+			VarsView.FocusedItem = LVI;
+		}
+
+		private void DeleteExprBtn_Click(object sender, EventArgs e)
+		{
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				int		iSelIdx = VarsView.SelectedIndices[0];
+				ListViewItem	LVI = VarsView.Items[iSelIdx];
+
+				CDependencyWatcher	DependWatch = new CDependencyWatcher(LVI.Tag as CExpression);
+
+				LVI.Remove();
+
+				// Select the next item
+				if (iSelIdx >= VarsView.Items.Count)
+					iSelIdx--;
+
+				if (iSelIdx >= 0)
+				{
+					VarsView.Items[iSelIdx].Selected = true;
+					VarsView.Items[iSelIdx].Focused = true;
+				}
+
+				DependWatch.WatchChange(null, m_MacEval, m_MDC);
+
+				UpdateAffectedVarsViewItems(DependWatch.m_UpdateList);
+
+				m_MacEval.SetMacroModified();
+			}
+		}
+
+		private void UpExprBtn_Click(object sender, EventArgs e)
+		{
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				int		iSelIdx = VarsView.SelectedIndices[0];
+
+				if (iSelIdx > 0)
+				{
+					ListViewItem	LVI = VarsView.Items[iSelIdx];
+
+					VarsView.Items[iSelIdx].Remove();
+
+					VarsView.Items.Insert(iSelIdx - 1, LVI);
+					m_MacEval.SetMacroModified();
+				}
+			}
+		}
+
+		private void DownExprBtn_Click(object sender, EventArgs e)
+		{
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				int		iSelIdx = VarsView.SelectedIndices[0];
+
+				if (iSelIdx < VarsView.Items.Count - 1)
+				{
+					ListViewItem	LVI = VarsView.Items[iSelIdx];
+
+					VarsView.Items[iSelIdx].Remove();
+
+					VarsView.Items.Insert(iSelIdx + 1, LVI);
+					m_MacEval.SetMacroModified();
+				}
+			}
+		}
+
+		private void ExprNameEd_Validating(object sender, CancelEventArgs e)
+		{
+			EValidationResult Res = EValidationResult.OK;
+
+			if (!MacEditConst.CheckNameSyntax(ExprNameEd.Text))
+				Res = EValidationResult.InvalidSyntax;
+
+			if (VarsView.SelectedItems.Count > 0  &&  ExprNameEd.TextLength == 0)
+				Res = EValidationResult.InvalidSyntax;
+
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				if (!m_MacEval.CheckNameUniquity(ExprNameEd.Text, VarsView.SelectedItems[0]))
+					Res = EValidationResult.DuplicitName;
+			}
+			else
+			{
+				if (!m_MacEval.CheckNameUniquity(ExprNameEd.Text, null))
+					Res = EValidationResult.DuplicitName;
+			}
+
+			if (Res == EValidationResult.OK)
+			{
+				if (VarsView.SelectedItems.Count > 0)
+				{
+					CExpression	Expr = VarsView.SelectedItems[0].Tag as CExpression;
+
+					if (String.Compare(Expr.m_sName, ExprNameEd.Text, false) != 0)
+					{
+						CDependencyWatcher	DependWatch = new CDependencyWatcher(Expr);
+
+						Expr.m_sName = ExprNameEd.Text;
+
+						DependWatch.WatchChange(Expr, m_MacEval, m_MDC);
+						UpdateAffectedVarsViewItems(DependWatch.m_UpdateList);
+
+						m_MacEval.SetMacroModified();
+					}
+				}
+			}
+			else
+				ValidationError(Res, ExprNameEd);
+
+			e.Cancel = (Res != EValidationResult.OK);
+		}
+
+		private void ExprNameEd_KeyPress(object sender, KeyPressEventArgs e)
+		{
+			switch (e.KeyChar)
+			{
+			case (char)13:
+				CancelEventArgs		CE = new CancelEventArgs();
+
+				ExprNameEd_Validating(ExprNameEd, CE);
+				break;
+
+			case (char)27:
+				ExprNameEd.Undo();
+				break;
+			}
+		}
+
+		private void ExpressionEd_Validating(object sender, CancelEventArgs e)
+		{
+			if (VarsView.SelectedItems.Count > 0)
+			{
+				CExpression	Expr = VarsView.SelectedItems[0].Tag as CExpression;
+
+				if (Expr.m_sExpr != ExpressionEd.Text)
+				{
+					CDependencyWatcher	DependWatch = new CDependencyWatcher(Expr);
+
+					Expr.m_sExpr = ExpressionEd.Text;
+					DependWatch.WatchChange(Expr, m_MacEval, m_MDC);
+
+					UpdateAffectedVarsViewItems(DependWatch.m_UpdateList);
+					m_MacEval.SetMacroModified();
+				}
+			}
+		}
+
+		private void ExpressionEd_KeyPress(object sender, KeyPressEventArgs e)
+		{
+			switch (e.KeyChar)
+			{
+			case (char)13:
+				CancelEventArgs		CE = new CancelEventArgs();
+
+				ExpressionEd_Validating(ExpressionEd, CE);
+				break;
+
+			case (char)27:
+				ExpressionEd.Undo();
+				break;
+			}
+		}
 	}
 }
