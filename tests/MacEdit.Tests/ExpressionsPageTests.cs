@@ -20,6 +20,12 @@ namespace MacEdit.Tests
 			FormDriver.Call(F, sHandler, null, EventArgs.Empty);
 		}
 
+		// The page's list selects items only while it is shown
+		static void ShowExpressionsPage(MainForm F)
+		{
+			Get<TabControl>(F, "MainTabCtrl").SelectedTab = Get<TabPage>(F, "ExpressionsPage");
+		}
+
 		static void AddParam(MainForm F, string sName, string sVal, EUnitType eUnit)
 		{
 			Get<ListView>(F, "ParamsView").SelectedItems.Clear();
@@ -104,6 +110,7 @@ namespace MacEdit.Tests
 				F.Show();
 				AddParam(F, "W", "100", EUnitType.Milimeters);
 				AddParam(F, "A", "30", EUnitType.Degrees);
+				ShowExpressionsPage(F);
 				Eval.m_bModified = false;
 
 				Assert.Empty(AddExpr(F, "H", "W/2 + sqrt(16)"));
@@ -143,6 +150,7 @@ namespace MacEdit.Tests
 
 				F.Show();
 				Eval.Load(sFile, Get<CMacroDrawingContext>(F, "m_MDC"));
+				ShowExpressionsPage(F);
 				Click(F, "ExpressionsPage_Enter");
 				Assert.Equal(new[] { "Diag", "H" }, Names(F));
 				AssertItem(F, "Diag", false, 0);
@@ -166,6 +174,7 @@ namespace MacEdit.Tests
 			{
 				F.Show();
 				AddParam(F, "W", "100", EUnitType.Milimeters);
+				ShowExpressionsPage(F);
 				AddExpr(F, "H", "W/2");
 				AddExpr(F, "H3", "H*2");
 				AssertItem(F, "H3", true, 100);
@@ -205,6 +214,7 @@ namespace MacEdit.Tests
 				string sInvalid = MacEditConst.GetString("_ErrInvalidElementName");
 
 				F.Show();
+				ShowExpressionsPage(F);
 				AddExpr(F, "H", "1");
 
 				// A typed name taken already is refused and nothing is added

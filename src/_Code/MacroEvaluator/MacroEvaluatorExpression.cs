@@ -622,7 +622,7 @@ namespace MacroEvaluator
 				if (m_eExprType == EExpressionType.Generic)
 					ParseGenericExpression(Eval);
 
-				foreach (CExpression cTerm in m_Terms)
+				foreach (CExpression cTerm in m_Terms.ToArray())
 					cTerm.UpdateDependencyList(Eval, DStack);
 			}
 		}
