@@ -129,15 +129,16 @@ namespace MacEdit.Tests
 
 				Assert.Empty(Type(F, "ExprNameEd", "Diag"));
 				AssertModified(Eval);
-				Assert.Equal("Diag", Item(F, "Diag").Text);
+				Assert.Equal(new[] { "H", "Diag" }, Names(F));
 				AssertItem(F, "Diag", false, 0);
 
 				Click(F, "UpExprBtn_Click");
 				AssertModified(Eval);
 				Assert.Equal(new[] { "Diag", "H" }, Names(F));
 				Click(F, "DownExprBtn_Click");
+				AssertModified(Eval);
+				Assert.Equal(new[] { "H", "Diag" }, Names(F));
 				Click(F, "UpExprBtn_Click");
-				Assert.Equal(new[] { "Diag", "H" }, Names(F));
 
 				Eval.m_sFileName = sFile;
 				Click(F, "SaveMenuItem_Click");
