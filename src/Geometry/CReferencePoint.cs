@@ -186,7 +186,7 @@ namespace MacroEvaluator
                     break;
                 case EFieldID.RefPtLineCircIntersectNo:
                 case EFieldID.RefPtCircCircIntersectNo:
-                    m_iIntersectNo = Convert.ToInt32(sVal);
+                    m_iIntersectNo = (sVal == "") ? 1 : Convert.ToInt32(sVal);
                     break;
             }
         }

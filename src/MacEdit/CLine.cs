@@ -161,10 +161,10 @@ namespace MacroEvaluator
 					m_sAngle=new CExpression(sVal);
 					break;
 				case EFieldID.LineCircleTangNo:
-					m_iTangentNo=Convert.ToInt32(sVal);
+					m_iTangentNo=(sVal=="") ? 1 : Convert.ToInt32(sVal);
 					break;
 				case EFieldID.LineCircCircTangNo:
-					m_iCircCircTangentNo=Convert.ToInt32(sVal);
+					m_iCircCircTangentNo=(sVal=="") ? 1 : Convert.ToInt32(sVal);
 					break;
 				case EFieldID.LineParLineDist:
 					m_sDist=new CExpression(sVal);

@@ -165,15 +165,15 @@ namespace MacroEvaluator
                     break;
 
                 case EFieldID.CircleByCenterCircleTangNo:
-                    m_iCenterCircleTangNo = Convert.ToInt32(sVal);
+                    m_iCenterCircleTangNo = (sVal == "") ? 1 : Convert.ToInt32(sVal);
                     break;
 
                 case EFieldID.CircleBy2LinesTangNo:
-                    m_i2LinesTangNo = Convert.ToInt32(sVal);
+                    m_i2LinesTangNo = (sVal == "") ? 1 : Convert.ToInt32(sVal);
                     break;
 
                 case EFieldID.CircleBy2CirclesTangNo:
-                    m_i2CirclesTangNo = Convert.ToInt32(sVal);
+                    m_i2CirclesTangNo = (sVal == "") ? 1 : Convert.ToInt32(sVal);
                     break;
 
                 case EFieldID.CircleCirclePoint:
@@ -185,7 +185,7 @@ namespace MacroEvaluator
                     break;
 
                 case EFieldID.CircleBy2PtsPlaceNo:
-                    m_i2PointsPlaceNo = Convert.ToInt32(sVal);
+                    m_i2PointsPlaceNo = (sVal == "") ? 1 : Convert.ToInt32(sVal);
                     break;
             }
         }
