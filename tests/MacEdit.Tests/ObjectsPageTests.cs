@@ -168,7 +168,61 @@ namespace MacEdit.Tests
 				Assert.True(Eval.m_bModified);
 			}
 		}
-			// --- placement rules, on the evaluator as the form joins it ---
+
+		[Fact]
+		public void OnCirclePlacementNameListsUndoMoveAndDelete()
+		{
+			using (MainForm F = NewForm())
+			{
+				ListView View = Get<ListView>(F, "ObjectsView");
+				Click(F, "NewPointItem_Click");
+				Type(F, "RefPtCoordXEd", "5");
+				Type(F, "RefPtCoordYEd", "0");
+				Click(F, "NewCircleItem_Click");
+				Type(F, "CircleCenterXEd", "0");
+				Type(F, "CircleCenterYEd", "0");
+				Type(F, "CircleRadiusEd", "5");
+
+				// on circle at an angle: the "on circle" radio stands for it; the circle combo lists circles only
+				Click(F, "NewPointItem_Click");
+				Place(F, "RefPtOnCircleRBtn");
+				Place(F, "RefPtOnCircleInAngleRBtn");
+				Assert.True(Get<RadioButton>(F, "RefPtOnCircleRBtn").Checked);
+				AssertShown(F, "RefPtCirclePlacementGrp", "RefPtAngleDistGrp");
+				Assert.False(Get<GroupBox>(F, "RefPtCircCircIntersectGrp").Visible);
+				ComboBox Circles = Get<ComboBox>(F, "RefPtAngleDistBaseCircleEd");
+				FormDriver.Call(F, "ObjectEditing_ComboEnter", Circles, EventArgs.Empty);
+				Assert.Equal(new object[] { "Circle01" }, new ArrayList(Circles.Items).ToArray());
+				Type(F, "RefPtAngleDistBaseCircleEd", "Circle01");
+				Type(F, "RefPtCircleBasePtEd", "RefPoint01");
+
+				// Esc gives the box its value back, Enter commits: 90 degrees on from (5, 0) is (0, 5)
+				TextBox Angle = Get<TextBox>(F, "RefPtCircleAngleEd");
+				Angle.Text = "45";
+				FormDriver.Call(F, "ObjectEditing_KeyPress", Angle, new KeyPressEventArgs((char)27));
+				Assert.Equal("", Angle.Text);
+				Angle.Text = "90";
+				FormDriver.Call(F, "ObjectEditing_KeyPress", Angle, new KeyPressEventArgs((char)13));
+				AssertAt(Get<CEvaluator>(F, "m_MacEval").GetObject("RefPoint02"), 0, 5);
+
+				Click(F, "UpObjectBtn_Click");
+				Assert.Equal("RefPoint02", View.Items[1].Text);
+				Click(F, "DownObjectBtn_Click");
+				Assert.Equal("RefPoint02", View.Items[2].Text);
+
+				// deleting the circle leaves the point on it invalid, the next object selected
+				Select(F, "Circle01");
+				Click(F, "DeleteObjectItem_Click");
+				Assert.Equal(2, View.Items.Count);
+				Assert.True(View.Items[1].Selected);
+				Assert.Equal(Get<Color>(F, "m_clrInvalidItem"), View.Items[1].ForeColor);
+				Assert.Equal("RefPoint02", Get<TextBox>(F, "ObjectNameEd").Text);
+				AssertShown(F, "RefPtParsGrp", "RefPtAngleDistGrp");
+				Assert.False(Get<GroupBox>(F, "CircleParsGrp").Visible);
+			}
+		}
+
+		// --- placement rules, on the evaluator as the form joins it ---
 
 		static CGraphicObject Put(CEvaluator Eval, CGraphicObject O, EPlacementType ePlacement, string sName, params object[] Fields)
 		{
