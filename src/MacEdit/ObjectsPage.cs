@@ -185,6 +185,8 @@ namespace MacEdit
 					ObjectsView.Items[iSelIdx].Selected = true;
 					ObjectsView.Items[iSelIdx].Focused = true;
 				}
+				else
+					ObjectsView_ItemSelectionChanged(this, new ListViewItemSelectionChangedEventArgs(null, -1, false));
 
 				DependWatch.WatchChange(null, m_MacEval, m_MDC);
 

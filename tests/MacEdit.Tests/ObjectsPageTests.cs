@@ -219,6 +219,10 @@ namespace MacEdit.Tests
 				Assert.Equal("RefPoint02", Get<TextBox>(F, "ObjectNameEd").Text);
 				AssertShown(F, "RefPtParsGrp", "RefPtAngleDistGrp");
 				Assert.False(Get<GroupBox>(F, "CircleParsGrp").Visible);
+				Click(F, "DeleteObjectItem_Click");
+				Click(F, "DeleteObjectItem_Click");
+				Assert.Equal("", Get<TextBox>(F, "ObjectNameEd").Text);
+				Assert.False(Get<GroupBox>(F, "RefPtParsGrp").Visible);
 			}
 		}
 
