@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using MacroEvaluator;
 using Xunit;
@@ -79,21 +80,12 @@ namespace MacEdit.Tests
 		// Names of the segments and real order items
 		static string Names(ListView LV)
 		{
-			string s = "";
-			foreach (ListViewItem LVI in LV.Items)
-			{
-				if (!(LVI.Tag is int) || (int)LVI.Tag == 1)
-					s += (s == "" ? "" : ",") + LVI.Text;
-			}
-			return s;
+			return String.Join(",", LV.Items.Cast<ListViewItem>().Where(LVI => !(LVI.Tag is int) || (int)LVI.Tag == 1).Select(LVI => LVI.Text));
 		}
 
 		static string Images(ListView LV)
 		{
-			string s = "";
-			foreach (ListViewItem LVI in LV.Items)
-				s += (s == "" ? "" : ",") + LVI.ImageIndex;
-			return s;
+			return String.Join(",", LV.Items.Cast<ListViewItem>().Select(LVI => LVI.ImageIndex));
 		}
 
 		[Fact]
