@@ -16,21 +16,11 @@ namespace MacEdit
 			LVI.SubItems[1].Text = Seg.m_sStartPt;
 			LVI.SubItems[2].Text = Seg.m_sEndPt;
 
-			switch (Seg.m_eSegType)
-			{
-			case ESegmentType.Arc:
-				// 1 arc, 2 arc +, 3 arc -
+			// 0 straight, 1 arc, 2 arc +, 3 arc - (4, virtual, is only met in the order list)
+			if (Seg.m_eSegType == ESegmentType.Arc)
 				LVI.ImageIndex = 1 + (int)Seg.m_eDirection;
-				break;
-
-			case ESegmentType.Virtual:
-				LVI.ImageIndex = 4;
-				break;
-
-			default:
+			else
 				LVI.ImageIndex = 0;
-				break;
-			}
 
 			if (Seg.m_eEvalStatus == EEvaluationStatus.Evaluated)
 			{
