@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 using MacroEvaluator;
@@ -52,11 +54,12 @@ namespace MacEdit
 			return (InBox is TextBox || InBox is ComboBox) ? InBox : null;
 		}
 
-		// writes the text into the box and validates it as if typed
+		// writes the text into the box and validates it as if typed: raises its Validating
+		// (the form's Validate() does nothing under Mono)
 		private void WriteIntoBox(Control InBox, string sText)
 		{
 			InBox.Text = sText;
-			ValidateChildren(ValidationConstraints.Visible);
+			typeof(Control).GetMethod("OnValidating", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(InBox, new object[] { new CancelEventArgs() });
 		}
 
 		// writes the element's name into the box, Name.X and Name.Y into both boxes of a coordinate pair
@@ -68,14 +71,21 @@ namespace MacEdit
 				WriteIntoBox(InBox, Elem.m_sName);
 			else if (GetNextControl(InBox, true) == SecondBox)
 			{
-				SecondBox.Text = Elem.m_sName + ".Y";
+				WriteIntoBox(SecondBox, Elem.m_sName + ".Y");
 				WriteIntoBox(InBox, Elem.m_sName + ".X");
 			}
 			else
 			{
-				SecondBox.Text = Elem.m_sName + ".X";
+				WriteIntoBox(SecondBox, Elem.m_sName + ".X");
 				WriteIntoBox(InBox, Elem.m_sName + ".Y");
 			}
+		}
+
+		// selects the element as a click in its list would: the box being edited is left and validated first
+		private void SelectDrawnElement(CBaseElement Elem)
+		{
+			if (HiddenBtn.Focus())
+				SelectElement(Elem);
 		}
 
 		private void EndDrag()
@@ -182,7 +192,7 @@ namespace MacEdit
 
 				if (Items.Count == 2)
 				{
-					SelectElement(m_HitList[0]);
+					SelectDrawnElement(m_HitList[0]);
 					return;
 				}
 			}
@@ -246,7 +256,7 @@ namespace MacEdit
 
 		private void DrawPanPopupMenu_SelectElementClicked(object sender, EventArgs e)
 		{
-			SelectElement((sender as ToolStripItem).Tag as CBaseElement);
+			SelectDrawnElement((sender as ToolStripItem).Tag as CBaseElement);
 		}
 
 		private void DrawPanPopupMenu_PasteAttribClicked(object sender, EventArgs e)

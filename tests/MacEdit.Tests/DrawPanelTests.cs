@@ -107,32 +107,28 @@ namespace MacEdit.Tests
 				TextBox XBox = FormDriver.Get<TextBox>(F, "RefPtCoordXEd");
 				TextBox YBox = FormDriver.Get<TextBox>(F, "RefPtCoordYEd");
 				TextBox RadiusBox = FormDriver.Get<TextBox>(F, "CircleRadiusEd");
-				string sValidated = "";
-
-				foreach (TextBox Box in new TextBox[] { XBox, YBox, RadiusBox })
-					Box.Validating += (Sender, e) => sValidated += (Sender as Control).Name + " ";
+				CEvaluator Eval = FormDriver.Get<CEvaluator>(F, "m_MacEval");
 
 				// point's X box in edit: a click on a point writes it into both boxes
 				Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 0, 50));
 				Assert.Equal("RefPoint05", Selected(F, "ObjectsView"));
 				XBox.Focus();
-				Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 100, 0));
+				Assert.Empty(FormDriver.Answering(DialogResult.OK, () => Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 100, 0))));
 				Assert.Equal("RefPoint02.X", XBox.Text);
 				Assert.Equal("RefPoint02.Y", YBox.Text);
-				Assert.Contains("RefPtCoordXEd", sValidated);
-				Assert.Contains("RefPtCoordYEd", sValidated);
+				Assert.Equal(100.0, (Eval.GetObject("RefPoint05") as CReferencePoint).m_dX, 6);
+				Assert.Equal(0.0, (Eval.GetObject("RefPoint05") as CReferencePoint).m_dY, 6);
 
 				// radius box in edit: a right click on a segment offers its lengths, not its angle
 				Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 100 - 35.36, -35.36));
 				Assert.Equal("Circle01", Selected(F, "ObjectsView"));
 				RadiusBox.Focus();
-				sValidated = "";
 				Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Right, 25, 0));
 				Assert.Null(Item(F, "Segment001.Alpha"));
-				Item(F, "Segment001.Length").PerformClick();
+				Assert.Empty(FormDriver.Answering(DialogResult.OK, () => Item(F, "Segment001.Length").PerformClick()));
 				Menu(F).Close();
 				Assert.Equal("Segment001.Length", RadiusBox.Text);
-				Assert.Contains("CircleRadiusEd", sValidated);
+				Assert.Equal(100.0, (Eval.GetObject("Circle01") as CCircle).m_dRadius, 6);
 			}
 		}
 

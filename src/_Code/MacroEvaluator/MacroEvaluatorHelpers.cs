@@ -131,7 +131,7 @@ namespace MacroEvaluator
 				return true;
 			} catch (Exception) {}
 
-			return CheckNameSyntax(sOfs);
+			return CheckNameSyntax(sOfs) || CheckAttributeSyntax(sOfs);
 		}
 
 		public static bool CheckIntersectNo(string sVal, int iMax)
