@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
 
+// Mono's Windows Forms is not thread-safe: one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MacEdit.Tests
 {
 	// Drives MainForm as the program wires it: its controls and handlers are private,
