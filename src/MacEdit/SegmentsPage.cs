@@ -370,7 +370,7 @@ namespace MacEdit
 
 		private void SegmentsPage_Leave(object sender, EventArgs e)
 		{
-			// nothing to undo: the field being left restores its own highlighting, the next page selects and draws for itself
+			Validate();
 		}
 
 		private void ShowCompBtn1_Click(object sender, EventArgs e)
