@@ -19,7 +19,10 @@ namespace MacEdit
 
 		private void UpdateSegOrderViewItem(ListViewItem LVI)
 		{
-			CSegment	Seg = m_MacEval.GetSegment(LVI.Text);
+			CSegment	Seg = IsVirtualOrderItem(LVI) ? null : m_MacEval.GetSegment(LVI.Text);
+
+			LVI.SubItems[1].Text = (Seg != null) ? Seg.m_sStartPt : "";
+			LVI.SubItems[2].Text = (Seg != null) ? Seg.m_sEndPt : "";
 
 			if (IsVirtualOrderItem(LVI))
 			{
@@ -152,8 +155,7 @@ namespace MacEdit
 			else
 				OrderSegNameEd.Text = "";
 
-			// m_VirtSegs follows the list only once UpdateVirtualSegments is over
-			if (!m_bGUIUpdating  &&  MainTabCtrl.SelectedTab == OrderPage)
+			if (MainTabCtrl.SelectedTab == OrderPage)
 			{
 				UpdateSelectionForPage(EPage.SegOrder);
 				m_MDC.Draw(EDrawingFlags.UseLastFlags);
@@ -223,9 +225,7 @@ namespace MacEdit
 
 		private void OrderPage_Enter(object sender, EventArgs e)
 		{
-			m_bGUIUpdating = true;
 			m_MacEval.UpdateVirtualSegments();
-			m_bGUIUpdating = false;
 
 			foreach (ListViewItem LVI in SegOrderView.Items)
 				UpdateSegOrderViewItem(LVI);

@@ -42,6 +42,7 @@ namespace MacEdit.Tests
 			MainForm Form = new MainForm();
 			Form.Show();
 			FormDriver.Get<CEvaluator>(Form, "m_MacEval").Load(sFile, FormDriver.Get<CMacroDrawingContext>(Form, "m_MDC"));
+			FormDriver.Call(Form, "UpdateGeneralPageGUI");
 			FormDriver.Call(Form, "ResetGUI");
 			FormDriver.Get<TabControl>(Form, "MainTabCtrl").SelectTab(FormDriver.Get<TabPage>(Form, "OrderPage"));
 			FormDriver.Call(Form, "OrderPage_Enter", null, EventArgs.Empty);
@@ -94,6 +95,7 @@ namespace MacEdit.Tests
 				NameEd.Text = "s3";
 				FormDriver.Call(Form, "OrderSegNameEd_KeyPress", NameEd, new KeyPressEventArgs((char)13));
 				Assert.Equal("S1 v S3", Items(Form));
+				Assert.Equal(new string[] { "S3", "P4", "P5" }, new string[] { View.Items[2].Text, View.Items[2].SubItems[1].Text, View.Items[2].SubItems[2].Text });
 				Assert.Equal(2, View.Items[2].ImageIndex);
 				Assert.Equal(4, View.Items[1].ImageIndex);
 				Assert.Equal(FormDriver.Get<System.Drawing.Font>(Form, "m_fntVirtualItem"), View.Items[1].Font);
@@ -145,6 +147,7 @@ namespace MacEdit.Tests
 
 				FormDriver.Get<CEvaluator>(Form, "m_MacEval").m_sFileName = sFile;
 				Click(Form, "SaveMenuItem_Click");
+				Assert.False(FormDriver.Get<CEvaluator>(Form, "m_MacEval").m_bModified);
 
 				// closing the window while playing stops the thread without waiting on it
 				PlayBox.Checked = true;
@@ -160,9 +163,10 @@ namespace MacEdit.Tests
 		static List<double[]> RunBurnPath(string sMacro, params string[] Args)
 		{
 			string sBin = Path.ChangeExtension(sMacro, ".bin");
-			string sExe = Path.Combine(Path.GetDirectoryName(typeof(OrderPageTests).Assembly.Location), "MacEdit.exe");
-			Process P = Process.Start(new ProcessStartInfo("mono", "\"" + sExe + "\" \"" + sMacro + "\" " + String.Join(" ", Args) + " -g \"" + sBin + "\"") { UseShellExecute = false });
+			string sExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacEdit.exe");
+			Process P = Process.Start(new ProcessStartInfo("mono", "\"" + sExe + "\" \"" + sMacro + "\" " + String.Join(" ", Args) + " -g \"" + sBin + "\"") { UseShellExecute = false, RedirectStandardError = true });
 			Assert.True(P.WaitForExit(60000));
+			Assert.True(File.Exists(sBin), sExe + P.StandardError.ReadToEnd());
 
 			// a record: 7 doubles, 2 ints, 2 uints
 			List<double[]> Recs = new List<double[]>();
@@ -184,7 +188,7 @@ namespace MacEdit.Tests
 
 		static void AssertRecord(double[] Expected, double[] Rec)
 		{
-			for (int i = 0; i < 11; i++)
+			for (int i = 0; i < Expected.Length; i++)
 				Assert.Equal(Expected[i], Rec[i], 6);
 		}
 
@@ -227,7 +231,7 @@ namespace MacEdit.Tests
 				{
 					View.Items.Clear();
 					foreach (string s in sItems.Split(' '))
-						View.Items.Add(s).Tag = (s == "v") ? 0 : 1;
+						View.Items.Add(new ListViewItem(new string[] { s, "", "" })).Tag = (s == "v") ? 0 : 1;
 					FormDriver.Call(Form, "OrderPage_Enter", null, EventArgs.Empty);
 				};
 
@@ -240,7 +244,7 @@ namespace MacEdit.Tests
 				Assert.Equal(3, Eval.m_VirtSegs.Count);
 				CSegment V = Eval.m_VirtSegs[1];
 				Assert.Equal(ESegmentType.Virtual, V.m_eSegType);
-				Assert.Equal(new double[] { 0, 80, 0, 0 }, new double[] { V.m_dX1, V.m_dY1, V.m_dX2, V.m_dY2 });
+				AssertRecord(new double[] { 0, 80, 0, 0 }, new double[] { V.m_dX1, V.m_dY1, V.m_dX2, V.m_dY2 });
 
 				// corrected when the geometry moves
 				Eval.GetParameter("W").m_sDefVal = new CExpression("120");
