@@ -127,6 +127,7 @@ namespace MacEdit.Tests
 				Pump(() => !PlayBox.Checked);
 				Assert.Equal("S1 S2 v S3", String.Join(" ", Played.ToArray()));
 				Assert.Equal(0, PlayBox.ImageIndex);
+				Assert.True(FormDriver.Get<CEvaluator>(Form, "m_MacEval").GetSegment("S3").m_bSelected);
 
 				// stopped midway by unchecking, then by leaving the page: nothing more is selected
 				foreach (string sHandler in new string[] { "", "OrderPage_Leave" })
