@@ -154,6 +154,7 @@ namespace MacEdit.Tests
 				PlayBox.Checked = true;
 				Thread Last = FormDriver.Get<Thread>(Form, "m_PlayBurningThread");
 				Form.Close();
+				Assert.Null(FormDriver.Get<Thread>(Form, "m_PlayBurningThread"));
 				Pump(() => !Last.IsAlive);
 			}
 			using (MainForm Form = OpenForm(sFile))
