@@ -241,14 +241,7 @@ namespace MacEdit
 
 		private void ShowCompBtn2_Click(object sender, EventArgs e)
 		{
-			if (m_ShowCompFlag == EDrawingFlags.None)
-				m_ShowCompFlag = EDrawingFlags.ShowCompensation;
-			else
-				m_ShowCompFlag = EDrawingFlags.None;
-
-			ShowCompBtn1.Checked = ShowCompBtn2.Checked = (m_ShowCompFlag != EDrawingFlags.None);
-			ShowCompBtn1.ImageIndex = ShowCompBtn2.ImageIndex = ShowCompBtn2.Checked ? 3 : 2;
-
+			ToggleShowCompensation();
 			m_MDC.Draw(EDrawingFlags.PageSegOrder | EDrawingFlags.ShowVirtSegs | m_ShowCompFlag);
 		}
 

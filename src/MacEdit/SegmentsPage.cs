@@ -373,7 +373,8 @@ namespace MacEdit
 			Validate();
 		}
 
-		private void ShowCompBtn1_Click(object sender, EventArgs e)
+		// Turns the compensation drawing on or off; the check boxes of both pages show it
+		private void ToggleShowCompensation()
 		{
 			if (m_ShowCompFlag == EDrawingFlags.None)
 				m_ShowCompFlag = EDrawingFlags.ShowCompensation;
@@ -382,7 +383,11 @@ namespace MacEdit
 
 			ShowCompBtn1.Checked = ShowCompBtn2.Checked = (m_ShowCompFlag != EDrawingFlags.None);
 			ShowCompBtn1.ImageIndex = ShowCompBtn2.ImageIndex = ShowCompBtn1.Checked ? 3 : 2;
+		}
 
+		private void ShowCompBtn1_Click(object sender, EventArgs e)
+		{
+			ToggleShowCompensation();
 			m_MDC.Draw(EDrawingFlags.PageSegments | m_ShowCompFlag);
 		}
 
