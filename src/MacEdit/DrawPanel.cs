@@ -176,7 +176,8 @@ namespace MacEdit
 						{
 							SUnitDimension	Dim = Elem.GetAttribDimension(eAttrib);
 
-							if (((ePasteMask & EElemType.AttribDist) != 0  &&  Dim.Equal(MacEditConst.PredefUnitLength))  ||
+							if (ePasteMask == EElemType.Attribute  ||
+								((ePasteMask & EElemType.AttribDist) != 0  &&  Dim.Equal(MacEditConst.PredefUnitLength))  ||
 								((ePasteMask & EElemType.AttribAng) != 0  &&  Dim.Equal(MacEditConst.PredefUnitAngle)))
 								Items.Add(Elem.m_sName + "." + Elem.GetAttribName(eAttrib), null, m_ElementPasteAttribHandler);
 						}

@@ -326,7 +326,7 @@ namespace MacEdit
 			ComboBox	InBox  = sender as ComboBox;
 
 			InBox.Text = Convert.ToString(InBox.SelectedItem);
-			Validate();
+			WriteIntoBox(InBox, InBox.Text);	// Validate() does nothing under Mono
 		}
 
 		private void Editing_EnterInputBox(object sender, EventArgs e)
@@ -351,6 +351,21 @@ namespace MacEdit
 				Elem.m_eFlags |= EElemFlags.Highlighted;
 
 			m_MDC.Draw(EDrawingFlags.UseLastFlags);
+		}
+
+		// A name combo entered: highlights the elements of its field and lists their names
+		private void Editing_EnterNameCombo(object sender, EventArgs e)
+		{
+			ComboBox	InBox = sender as ComboBox;
+			string		sText = InBox.Text;
+
+			Editing_EnterInputBox(sender, e);
+
+			InBox.Items.Clear();
+			foreach (CBaseElement Elem in m_HitList)
+				InBox.Items.Add(Elem.m_sName);
+
+			InBox.Text = sText;
 		}
 
 		private void Editing_LeaveInputBox(object sender, EventArgs e)

@@ -211,16 +211,7 @@ namespace MacEdit
 
 		private void OrderSegNameEd_ComboEnter(object sender, EventArgs e)
 		{
-			string		sText = OrderSegNameEd.Text;
-
-			// highlights the real segments and lists them in m_HitList
-			Editing_EnterInputBox(sender, e);
-
-			OrderSegNameEd.Items.Clear();
-			foreach (CBaseElement Elem in m_HitList)
-				OrderSegNameEd.Items.Add(Elem.m_sName);
-
-			OrderSegNameEd.Text = sText;
+			Editing_EnterNameCombo(sender, e);
 		}
 
 		private void OrderPage_Enter(object sender, EventArgs e)

@@ -319,17 +319,7 @@ namespace MacEdit
 
 		private void SegmentEditing_ComboEnter(object sender, EventArgs e)
 		{
-			ComboBox	InBox = sender as ComboBox;
-			string		sText = InBox.Text;
-
-			// highlights the elements of the field's fast selection mask and lists them in m_HitList
-			Editing_EnterInputBox(sender, e);
-
-			InBox.Items.Clear();
-			foreach (CBaseElement Elem in m_HitList)
-				InBox.Items.Add(Elem.m_sName);
-
-			InBox.Text = sText;
+			Editing_EnterNameCombo(sender, e);
 		}
 
 		private void SegmentRBtn_Click(object sender, EventArgs e)

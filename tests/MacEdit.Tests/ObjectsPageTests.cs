@@ -193,7 +193,9 @@ namespace MacEdit.Tests
 				ComboBox Circles = Get<ComboBox>(F, "RefPtAngleDistBaseCircleEd");
 				FormDriver.Call(F, "ObjectEditing_ComboEnter", Circles, EventArgs.Empty);
 				Assert.Equal(new object[] { "Circle01" }, new ArrayList(Circles.Items).ToArray());
-				Type(F, "RefPtAngleDistBaseCircleEd", "Circle01");
+				Circles.SelectedIndex = 0;	// picked from the list: committed at once
+				FormDriver.Call(F, "Editing_ComboSelect", Circles, EventArgs.Empty);
+				Assert.Equal("Circle01", ((CReferencePoint)Get<CEvaluator>(F, "m_MacEval").GetObject("RefPoint02")).m_sBaseCircle);
 				Type(F, "RefPtCircleBasePtEd", "RefPoint01");
 
 				// Esc gives the box its value back, Enter commits: 90 degrees on from (5, 0) is (0, 5)
