@@ -15,7 +15,10 @@ namespace MacEdit.Tests
 		static readonly string s_sMacro =
 			"<WRykRysMacro><General MacroName=\"Plate\"><Description>Test plate</Description></General>" +
 			"<Parameters><Parameter Name=\"W\"><Unit>[mm]</Unit><DefaultValue>100</DefaultValue></Parameter>" +
-			"<Parameter Name=\"A\"><Unit>[°]</Unit><DefaultValue>30</DefaultValue></Parameter></Parameters></WRykRysMacro>";
+			"<Parameter Name=\"A\"><Unit>[°]</Unit><DefaultValue>30</DefaultValue></Parameter></Parameters>" +
+			"<Objects><Point Name=\"P1\" Placement=\"Coordinates\"><X>0</X><Y>0</Y></Point><Point Name=\"P2\" Placement=\"Coordinates\"><X>W</X><Y>0</Y></Point></Objects>" +
+			"<Segments><Segment Name=\"S1\"><StartPoint>P1</StartPoint><EndPoint>P2</EndPoint><Flame>On</Flame></Segment></Segments>" +
+			"<Ordering><Segment Name=\"S1\" /></Ordering></WRykRysMacro>";
 
 		static bool Validate(MainForm Form, string sHandler, Control Box, string sText)
 		{
@@ -128,7 +131,7 @@ namespace MacEdit.Tests
 			File.WriteAllText(Path.Combine(sDir, "plate.wrm"), s_sMacro);
 			File.WriteAllText(Path.Combine(sDir, "values.txt"), "W 250\nNoSuchParam 1\n");
 
-			ProcessStartInfo PSI = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacEdit.exe") + "\" plate.wrm -i values.txt -e list.txt");
+			ProcessStartInfo PSI = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacEdit.exe") + "\" plate.wrm -i values.txt -e list.txt -g path.bin");
 			PSI.WorkingDirectory = sDir;
 			PSI.UseShellExecute = false;
 			using (Process P = Process.Start(PSI))
@@ -136,7 +139,14 @@ namespace MacEdit.Tests
 
 			string[] Lines = File.ReadAllLines(Path.Combine(sDir, "list.txt"));
 			Assert.StartsWith("MacEdit parameter list for macro Plate [plate.wrm]", Lines[0]);
-			Assert.Equal(new[] { "Parameter\tDefVal\tUnit", "W\t250\t[mm]", "A\t30\t[°]" }, new[] { Lines[2], Lines[3], Lines[4] });
+			Assert.Equal(new[] { "Parameter\tDefVal\tUnit", "W\t100\t[mm]", "A\t30\t[°]" }, new[] { Lines[2], Lines[3], Lines[4] });
+
+			// -i values reach the burn path: S1 ends at X2 = W
+			using (BinaryReader Rd = new BinaryReader(File.OpenRead(Path.Combine(sDir, "path.bin"))))
+			{
+				Rd.BaseStream.Position = 2 * sizeof(double);
+				Assert.Equal(250.0, Rd.ReadDouble(), 6);
+			}
 			Directory.Delete(sDir, true);
 		}
 	}

@@ -646,17 +646,17 @@ namespace MacEdit
 				}
 			}
 
+			if (sParamListExpFile.Length > 0)
+			{
+				// save parameter list file
+				ExportParameterList(sParamListExpFile);
+			}
+
 			if (sParamValImpFile.Length > 0)
 			{
 				// read paramater value from parameter list values file
 				ImportParameterValues(sParamValImpFile);
 				m_MacEval.RecalculateAll();
-			}
-
-			if (sParamListExpFile.Length > 0)
-			{
-				// save parameter list file
-				ExportParameterList(sParamListExpFile);
 			}
 
 			if (sBurningPath.Length > 0)
