@@ -31,6 +31,19 @@ namespace MacEdit.Tests
 			}
 		}
 
+		// Opens the macro file in a shown MainForm as the File menu's Load does, on the page named
+		public static MainForm Open(string sFile, string sPage)
+		{
+			MainForm F = new MainForm();
+			F.Show();
+			Get<MacroEvaluator.CEvaluator>(F, "m_MacEval").Load(sFile, Get<MacroEvaluator.CMacroDrawingContext>(F, "m_MDC"));
+			Call(F, "UpdateGeneralPageGUI");
+			Call(F, "ResetGUI");
+			Get<TabControl>(F, "MainTabCtrl").SelectTab(Get<TabPage>(F, sPage));
+			Call(F, sPage + "_Enter", null, EventArgs.Empty);
+			return F;
+		}
+
 		// Runs the action; every dialog it opens is answered with Res; returns the dialogs' captions.
 		public static List<string> Answering(DialogResult Res, Action Act)
 		{

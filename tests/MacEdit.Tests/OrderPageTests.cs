@@ -37,18 +37,6 @@ namespace MacEdit.Tests
 			return sFile;
 		}
 
-		static MainForm OpenForm(string sFile)
-		{
-			MainForm Form = new MainForm();
-			Form.Show();
-			FormDriver.Get<CEvaluator>(Form, "m_MacEval").Load(sFile, FormDriver.Get<CMacroDrawingContext>(Form, "m_MDC"));
-			FormDriver.Call(Form, "UpdateGeneralPageGUI");
-			FormDriver.Call(Form, "ResetGUI");
-			FormDriver.Get<TabControl>(Form, "MainTabCtrl").SelectTab(FormDriver.Get<TabPage>(Form, "OrderPage"));
-			FormDriver.Call(Form, "OrderPage_Enter", null, EventArgs.Empty);
-			return Form;
-		}
-
 		// The list as "S1 v S3": "v" for a virtual item
 		static string Items(MainForm Form)
 		{
@@ -78,7 +66,7 @@ namespace MacEdit.Tests
 		public void OrderPlaySaveAndLoad()
 		{
 			string sFile = WriteMacro("MacEditOrderTest.wrm");
-			using (MainForm Form = OpenForm(sFile))
+			using (MainForm Form = FormDriver.Open(sFile, "OrderPage"))
 			{
 				ListView View = FormDriver.Get<ListView>(Form, "SegOrderView");
 				ComboBox NameEd = FormDriver.Get<ComboBox>(Form, "OrderSegNameEd");
@@ -157,7 +145,7 @@ namespace MacEdit.Tests
 				Assert.Null(FormDriver.Get<Thread>(Form, "m_PlayBurningThread"));
 				Pump(() => !Last.IsAlive);
 			}
-			using (MainForm Form = OpenForm(sFile))
+			using (MainForm Form = FormDriver.Open(sFile, "OrderPage"))
 				Assert.Equal("S1 S2 v S3", Items(Form));
 			File.Delete(sFile);
 		}
@@ -225,7 +213,7 @@ namespace MacEdit.Tests
 		public void VirtualMovesAndIndexMapping()
 		{
 			string sFile = WriteMacro("MacEditVirtTest.wrm");
-			using (MainForm Form = OpenForm(sFile))
+			using (MainForm Form = FormDriver.Open(sFile, "OrderPage"))
 			{
 				ListView View = FormDriver.Get<ListView>(Form, "SegOrderView");
 				CEvaluator Eval = FormDriver.Get<CEvaluator>(Form, "m_MacEval");

@@ -41,17 +41,6 @@ namespace MacEdit.Tests
 			return Eval;
 		}
 
-		static MainForm OpenForm(string sFile)
-		{
-			MainForm F = new MainForm();
-			F.Show();
-			FormDriver.Get<CEvaluator>(F, "m_MacEval").Load(sFile, FormDriver.Get<CMacroDrawingContext>(F, "m_MDC"));
-			FormDriver.Call(F, "ResetGUI");
-			FormDriver.Get<TabControl>(F, "MainTabCtrl").SelectTab(FormDriver.Get<TabPage>(F, "SegmentsPage"));
-			FormDriver.Call(F, "SegmentsPage_Enter", null, EventArgs.Empty);
-			return F;
-		}
-
 		static void Click(MainForm F, string sHandler)
 		{
 			FormDriver.Call(F, sHandler, null, EventArgs.Empty);
@@ -92,7 +81,7 @@ namespace MacEdit.Tests
 		public void DefineRenameMoveDeleteSaveAndLoadSegments()
 		{
 			string sFile = WriteDrawing("", "");
-			using (MainForm F = OpenForm(sFile))
+			using (MainForm F = FormDriver.Open(sFile, "SegmentsPage"))
 			{
 				ListView Segs = FormDriver.Get<ListView>(F, "SegmentsView");
 				ListView Order = FormDriver.Get<ListView>(F, "SegOrderView");
@@ -167,7 +156,7 @@ namespace MacEdit.Tests
 							 FormDriver.Answering(DialogResult.Yes, () => Click(F, "SaveMenuItem_Click")));
 			}
 
-			using (MainForm F = OpenForm(sFile))
+			using (MainForm F = FormDriver.Open(sFile, "SegmentsPage"))
 			{
 				ListView Segs = FormDriver.Get<ListView>(F, "SegmentsView");
 				Assert.Equal("Cut1,Segment002,Segment004,Segment003,Segment005", Names(Segs));
@@ -220,7 +209,7 @@ namespace MacEdit.Tests
 		{
 			// the order was changed on the Order page: S1 before S2
 			string sOrder = "<Segment Name=\"S1\"/><Segment Name=\"S2\"/>";
-			using (MainForm F = OpenForm(WriteDrawing(Seg("S2", "L", "B", "A", "") + Seg("S1", "", "A", "B", ""), sOrder)))
+			using (MainForm F = FormDriver.Open(WriteDrawing(Seg("S2", "L", "B", "A", "") + Seg("S1", "", "A", "B", ""), sOrder), "SegmentsPage"))
 			{
 				ListView Segs = FormDriver.Get<ListView>(F, "SegmentsView");
 				ListView Order = FormDriver.Get<ListView>(F, "SegOrderView");
