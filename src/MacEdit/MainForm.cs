@@ -436,7 +436,7 @@ namespace MacEdit
 				{
 				case DialogResult.Yes:
 					SaveMenuItem_Click(null, null);
-					return false;
+					break;	// saved, or asked again
 
 				case DialogResult.No:
 					return false;

@@ -47,6 +47,12 @@ namespace MacEdit.Tests
 		// Runs the action; every dialog it opens is answered with Res; returns the dialogs' captions.
 		public static List<string> Answering(DialogResult Res, Action Act)
 		{
+			return Answering(new[] { Res }, Act);
+		}
+
+		// As above, the dialogs answered in turn, the last answer kept for any more
+		public static List<string> Answering(DialogResult[] Answers, Action Act)
+		{
 			List<string> Captions = new List<string>();
 			List<Form> Before = new List<Form>();
 			foreach (Form F in Application.OpenForms)
@@ -59,6 +65,7 @@ namespace MacEdit.Tests
 				{
 					if (!Before.Contains(F) && F.Modal)
 					{
+						DialogResult Res = Answers[Math.Min(Captions.Count, Answers.Length - 1)];
 						Captions.Add(F.Text);
 						if (Res == DialogResult.OK && F.AcceptButton != null)
 							F.AcceptButton.PerformClick();	// a file dialog: its Open / Save button

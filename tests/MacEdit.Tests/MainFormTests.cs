@@ -108,6 +108,12 @@ namespace MacEdit.Tests
 				Assert.Equal(new[] { MacEditConst.GetString("_WarnMacroModified") }, FormDriver.Answering(DialogResult.Cancel,
 					() => FormDriver.Call(Form, "NewMenuItem_Click", null, EventArgs.Empty)).ToArray());
 				Assert.Equal(2, View.Items.Count);
+				// Yes, then Save As cancelled: asked again, and Cancel keeps the macro
+				Eval.m_sFileName = "";
+				Assert.Equal(new[] { MacEditConst.GetString("_WarnMacroModified"), "Save As", MacEditConst.GetString("_WarnMacroModified") },
+					FormDriver.Answering(new[] { DialogResult.Yes, DialogResult.Cancel, DialogResult.Cancel },
+					() => FormDriver.Call(Form, "NewMenuItem_Click", null, EventArgs.Empty)).ToArray());
+				Assert.Equal(2, View.Items.Count);
 				FormDriver.Answering(DialogResult.No, () => FormDriver.Call(Form, "NewMenuItem_Click", null, EventArgs.Empty));
 				Assert.Empty(View.Items);
 				Assert.Equal("", MacroNameEd.Text);
