@@ -288,6 +288,13 @@ namespace MacEdit.Tests
 				EFieldID.RefPtIntersectLine, "Upright");
 			CGraphicObject LLPar = Put(Eval, new CReferencePoint(), EPlacementType.RefPtLineLine, "LLPar", EFieldID.RefPtBaseLine, "XAxis",
 				EFieldID.RefPtIntersectLine, "Top");
+			// circles through (0, 0) and (6, 0), r 5: centre (3, +-4), no. 1 left of the way from the first point; r 2 is too short
+			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "O", EFieldID.RefPtXPos, "0", EFieldID.RefPtYPos, "0");
+			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "Six", EFieldID.RefPtXPos, "6", EFieldID.RefPtYPos, "0");
+			CGraphicObject[] PP = new CGraphicObject[3];
+			for (int i = 0; i < 3; i++)
+				PP[i] = Put(Eval, new CCircle(), EPlacementType.Circle2PtsRadius, "PP" + i, EFieldID.CircleCirclePoint, "O",
+					EFieldID.CircleCirclePoint2, "Six", EFieldID.CircleRadius, i < 2 ? "5" : "2", EFieldID.CircleBy2PtsPlaceNo, i == 1 ? "2" : "1");
 			Eval.RecalculateAll();
 
 			AssertAt(LC1, 0, 0);
@@ -298,6 +305,9 @@ namespace MacEdit.Tests
 			Assert.Equal(EEvaluationStatus.Error, LCMiss.m_eEvalStatus);
 			Assert.Equal(EEvaluationStatus.Error, CCMiss.m_eEvalStatus);
 			Assert.Equal(EEvaluationStatus.Error, LLPar.m_eEvalStatus);
+			AssertAt(PP[0], 3, 4);
+			AssertAt(PP[1], 3, -4);
+			Assert.Equal(EEvaluationStatus.Error, PP[2].m_eEvalStatus);
 			Assert.False(LC1.Validate(EFieldID.RefPtLineCircIntersectNo, "3"));
 			Assert.False(LC1.Validate(EFieldID.RefPtLineCircIntersectNo, "0"));
 		}

@@ -672,7 +672,7 @@ namespace MacroEvaluator
             if (dDis < 0.0001)
                 return EEvaluationStatus.Error;
 
-            if (dDis > (m_dRadius + 0.0001))
+            if (dDis > (2 * m_dRadius + 0.0001))
                 return EEvaluationStatus.Error;
 
             // Calc now
