@@ -788,7 +788,7 @@ namespace MacroEvaluator
         public override bool Load(XmlNode Parent)
         {
             if(!base.Load(Parent))
-                new Exception();
+                return false;
 	    
             bool b1, b2;
             switch(m_ePlacement)
@@ -822,7 +822,7 @@ namespace MacroEvaluator
                     m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out b1);
                     m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out b1, out b2);
                     if(b2)
-                        new Exception();
+                        return false;
                     break;
 
                 case EPlacementType.RefPtLinePtDist:
@@ -836,7 +836,7 @@ namespace MacroEvaluator
                     m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out b1);
                     m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out b1, out b2);
                     if(b2)
-                        new Exception();
+                        return false;
                     break;
 
                 case EPlacementType.RefPtCirclePtArc:

@@ -724,7 +724,7 @@ namespace MacroEvaluator
 			bool bOK;
 			if (!base.Load(Parent)) 
 			{
-				Exception X=new Exception();
+				return false;
 			}
 
 			if (m_ePlacement==EPlacementType.Line2Pts ||
@@ -753,14 +753,14 @@ namespace MacroEvaluator
 				case EPlacementType.LinePtCircle:
 				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bOK);
 				    m_iTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bOK,out bErrCase2);
-					if (bErrCase2) {Exception X=new Exception();}
+					if (bErrCase2) {return false;}
 
 					break;
 				case EPlacementType.Line2Circles:
 				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bOK);
 				    m_sTangCircle2=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle2","",out bOK);
 					m_iCircCircTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bOK,out bErrCase3);
-					if (bErrCase3) {Exception X=new Exception();}
+					if (bErrCase3) {return false;}
 
 					break;
 				case EPlacementType.LineDistLine:

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using System.Xml;
 using MacroEvaluator;
 using Xunit;
 
@@ -110,6 +111,11 @@ namespace MacEdit.Tests
 			Assert.Equal(EUnitType.Degrees, Loaded.GetParameter("A").m_eUnit);
 			Assert.Equal("W/2 + sqrt(16)", Loaded.GetVariable("H").m_sExpr);
 			AssertMacro(Loaded);
+
+			// a point without its name is not reported as loaded
+			XmlDocument Doc = new XmlDocument();
+			Doc.LoadXml("<Point Placement='Coordinates'><X>1</X><Y>2</Y></Point>");
+			Assert.False(new CReferencePoint().Load(Doc.DocumentElement));
 		}
 
 		[Fact]
