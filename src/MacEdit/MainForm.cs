@@ -55,7 +55,11 @@ namespace MacEdit
 				j++;
 			}
 
-			return true;
+			// no real segment may follow the last one listed
+			while (j < SegOrderView.Items.Count  && Convert.ToInt32(SegOrderView.Items[j].Tag) == (int)ESegmentOrderType.Virtual)
+				j++;
+
+			return j >= SegOrderView.Items.Count;
 		}
 
 		private void UpdateSelectionForPage(EPage ePage)
@@ -246,7 +250,7 @@ namespace MacEdit
 					if (MainTabCtrl.SelectedTab != ObjectsPage)
 						MainTabCtrl.SelectTab(ObjectsPage);
 
-					SegmentsView.SelectedItems.Clear();
+					ObjectsView.SelectedItems.Clear();
 
 					// zNajdi pozici v poli objektu
 					foreach (ListViewItem LVI in ObjectsView.Items)
@@ -468,6 +472,7 @@ namespace MacEdit
 			MacroNameEd.Text   = m_MacEval.m_sMacroName;
 			DescriptionEd.Text = m_MacEval.m_sDescription;
 
+			Image OldImg = PreviewPan.BackgroundImage;
 			if (m_MacEval.m_PreviewImgStream != null)
 			{
 				m_MacEval.m_PreviewImgStream.Seek(0, SeekOrigin.Begin);
@@ -475,6 +480,8 @@ namespace MacEdit
 			}
 			else
 				PreviewPan.BackgroundImage = null;
+			if (OldImg != null)
+				OldImg.Dispose();
 		}
 
 		private void UpdateFromGeneralPageGUI()
@@ -561,7 +568,10 @@ namespace MacEdit
 			{
 				try
 				{
+					Image OldImg = PreviewPan.BackgroundImage;
 					PreviewPan.BackgroundImage  = Image.FromFile(OpenImgDlg.FileName);
+					if (OldImg != null)
+						OldImg.Dispose();	// releases the file of the image it replaces
 					m_MacEval.m_PreviewImgStream = new MemoryStream();
 					PreviewPan.BackgroundImage.Save(m_MacEval.m_PreviewImgStream, System.Drawing.Imaging.ImageFormat.Png);
 					m_MacEval.SetMacroModified();
@@ -578,6 +588,8 @@ namespace MacEdit
 		private void ClearPreviewImgBtn_Click(object sender, EventArgs e)
 		{
 			m_MacEval.SetMacroModified();
+			if (PreviewPan.BackgroundImage != null)
+				PreviewPan.BackgroundImage.Dispose();
 			PreviewPan.BackgroundImage   = null;
 			m_MacEval.m_PreviewImgStream = null;
 		}

@@ -798,6 +798,7 @@ namespace MacroEvaluator
 				MDC.m_HelpGP.AddLine(0, 0, -10, 6);
 				MDC.m_HelpGP.AddLine(0, 0, -10, -6);
 				MDC.m_HelpGP.Transform(TransMatrix);
+				TransMatrix.Dispose();
 
 				MDC.m_Gr.DrawPath(Pn, MDC.m_HelpGP);
 			}

@@ -63,6 +63,7 @@ namespace MacroEvaluator {
       m_TransformM.Scale((float)m_dScale, (float)-m_dScale);
       m_TransformM.Translate((float)-m_dOrigX, (float)-m_dOrigY);
       // Inversed matrix
+      m_InvM.Dispose();
       m_InvM = m_TransformM.Clone();
       m_InvM.Invert();
       // View rectangle
@@ -78,6 +79,8 @@ namespace MacroEvaluator {
       m_iVPortDimX = iXDim;
       m_iVPortDimY = iYDim;
 
+      if (m_Gr != null) {m_Gr.Dispose();}
+      if (m_MemBmap != null) {m_MemBmap.Dispose();}
       m_MemBmap = new Bitmap(iXDim, iYDim, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
       m_Gr = Graphics.FromImage(m_MemBmap);
 

@@ -460,10 +460,11 @@ namespace MacEdit
 		private int ReadCfgLang()
 		{
 			int iLang = -1;
+			FileStream ConfigStream = null;
 			try
 			{
 				string sExePath = Path.GetDirectoryName(Application.ExecutablePath);
-				FileStream ConfigStream = File.OpenRead(sExePath+"\\NEWCFG.CFG");
+				ConfigStream = File.OpenRead(sExePath+"\\NEWCFG.CFG");
 				BinaryReader BReader = new BinaryReader(ConfigStream);
 
 				long lSeekPos = 4 * sizeof(Int32);
@@ -475,6 +476,11 @@ namespace MacEdit
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				if (ConfigStream != null)
+					ConfigStream.Close();
 			}
 
 			return iLang;
