@@ -471,7 +471,7 @@ namespace MacroEvaluator
             	(Line.m_dY-Circle.m_dY) * (Line.m_dY-Circle.m_dY) - Circle.m_dRadius*Circle.m_dRadius;
 	    
             double dDet = dB*dB - 4.0*dA*dC;
-            if(dDet < 0 && dDet > -0.0001)
+            if(dDet < 0 && dDet > -0.0001*4.0*dA)
                 dDet = 0;
             if(dDet < 0)
                 return EEvaluationStatus.Error;
