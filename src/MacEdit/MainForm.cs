@@ -512,6 +512,7 @@ namespace MacEdit
 
 		private void LoadMenuItem_Click(object sender, EventArgs e)
 		{
+			UpdateFromGeneralPageGUI();
 			if (CheckMacroModifications(MacEditConst.GetString("_LoadMacroMsg")))
 				return;
 

@@ -118,8 +118,10 @@ namespace MacEdit.Tests
 				Assert.Empty(View.Items);
 				Assert.Equal("", MacroNameEd.Text);
 
+				// a description typed and not yet left: Load asks first
+				DescriptionEd.Text = "Typed";
 				FormDriver.Get<OpenFileDialog>(Form, "OpenMacroDlg").FileName = sFile;
-				Assert.Equal(new[] { "Open" }, FormDriver.Answering(DialogResult.OK,
+				Assert.Equal(new[] { MacEditConst.GetString("_WarnMacroModified"), "Open" }, FormDriver.Answering(new[] { DialogResult.No, DialogResult.OK },
 					() => FormDriver.Call(Form, "LoadMenuItem_Click", null, EventArgs.Empty)).ToArray());
 				Assert.Equal("Plate", MacroNameEd.Text);
 				Assert.Equal("Test plate", DescriptionEd.Text);
@@ -135,7 +137,7 @@ namespace MacEdit.Tests
 			string sDir = Path.Combine(Path.GetTempPath(), "MacEditCmdLine" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(sDir);
 			File.WriteAllText(Path.Combine(sDir, "plate.wrm"), s_sMacro);
-			File.WriteAllText(Path.Combine(sDir, "values.txt"), "W 250\nNoSuchParam 1\n");
+			File.WriteAllText(Path.Combine(sDir, "values.txt"), "W 250 \nNoSuchParam 1\n");	// a trailing blank too
 
 			ProcessStartInfo PSI = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacEdit.exe") + "\" plate.wrm -i values.txt -e list.txt -g path.bin");
 			PSI.WorkingDirectory = sDir;

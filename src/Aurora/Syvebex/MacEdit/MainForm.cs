@@ -706,7 +706,7 @@ namespace MacEdit
 			string sLine = reader.ReadLine();
 			while (sLine != null)
 			{
-				string[] values = sLine.Split(null);
+				string[] values = sLine.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 				sLine = reader.ReadLine();
 
 				if (values.Length != 2)
