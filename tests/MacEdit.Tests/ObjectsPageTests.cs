@@ -288,15 +288,15 @@ namespace MacEdit.Tests
 				EFieldID.RefPtIntersectLine, "Upright");
 			CGraphicObject LLPar = Put(Eval, new CReferencePoint(), EPlacementType.RefPtLineLine, "LLPar", EFieldID.RefPtBaseLine, "XAxis",
 				EFieldID.RefPtIntersectLine, "Top");
-			// circles through (0, 0) and (6, 0), r 5: centre (3, +-4), no. 1 left of the way from the first point; r 2 is too short
-			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "O", EFieldID.RefPtXPos, "0", EFieldID.RefPtYPos, "0");
-			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "Six", EFieldID.RefPtXPos, "6", EFieldID.RefPtYPos, "0");
 			// a circle about (500, 700) touching the line (0, 0)-(1000, 300) meets it once, at the foot t = 710 / 1090
 			Line(Eval, "Long", "0", "0", "1000", "300");
 			Put(Eval, new CCircle(), EPlacementType.CirclePtLine, "Touching", EFieldID.CircleCenterX, "500", EFieldID.CircleCenterY, "700",
 				EFieldID.CircleTangLine, "Long");
 			CGraphicObject Touch = Put(Eval, new CReferencePoint(), EPlacementType.RefPtLineCircle, "Touch", EFieldID.RefPtBaseLine, "Long",
 				EFieldID.RefPtIntersectCircle, "Touching", EFieldID.RefPtLineCircIntersectNo, "1");
+			// circles through (0, 0) and (6, 0), r 5: centre (3, +-4), no. 1 left of the way from the first point; r 2 is too short
+			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "O", EFieldID.RefPtXPos, "0", EFieldID.RefPtYPos, "0");
+			Put(Eval, new CReferencePoint(), EPlacementType.RefPtCoord, "Six", EFieldID.RefPtXPos, "6", EFieldID.RefPtYPos, "0");
 			CGraphicObject[] PP = new CGraphicObject[3];
 			for (int i = 0; i < 3; i++)
 				PP[i] = Put(Eval, new CCircle(), EPlacementType.Circle2PtsRadius, "PP" + i, EFieldID.CircleCirclePoint, "O",
