@@ -47,9 +47,9 @@ namespace MacroEvaluator
 
         #region Element type management
 
-        private const EElemType m_ParameterTypeMask = (EElemType)3;
-        private const EElemType m_VariableTypeMask = (EElemType)1008;
-        private const EElemType m_SegmentBaseObjectMask = (EElemType)96;
+        private const EElemType m_ParameterTypeMask = EElemType.Parameter | EElemType.Variable;
+        private const EElemType m_ObjectTypeMask = EElemType.AnyObject;
+        private const EElemType m_SegmentBaseObjectMask = EElemType.Line | EElemType.Circle;
 
         public static EElemType GetPasteMask(EFieldID eFieldID)
         {
@@ -173,9 +173,9 @@ namespace MacroEvaluator
                     if (DStack.Add(sObjName))
                     {
                         CBaseElement Elem = Eval.GetElement(sObjName);
-                        if (Elem != null && (Elem.m_eType & m_VariableTypeMask) != 0)
+                        if (Elem != null && (Elem.m_eType & m_ObjectTypeMask) != 0)
                         {
-                            //Add all sub-dependencies from referenced variable
+                            //Add all sub-dependencies from referenced object
                             Elem.UpdateDependencyList(Eval, DStack);
                         }
                     }
@@ -262,7 +262,7 @@ namespace MacroEvaluator
             Boolean bOK = true;				
             for (i = 0; i < m_DownList.m_ElemList.Count; i++)
             {
-                Elem = Eval.GetElement((String)m_DownList.Get(i));
+                Elem = Eval.GetElement(m_DownList.Get(i));
                 if (Elem != null)
                 {
                     if (Elem.TryEvaluate(Eval) != EEvaluationStatus.Evaluated)

@@ -127,7 +127,7 @@ namespace MacroEvaluator
             {
                 foreach (CSegment seg in m_VirtSegs)
                 {
-                    ElemList.Add( (CBaseElement) seg);
+                    ElemList.Add(seg);
                 }
             }
         }
@@ -336,10 +336,10 @@ namespace MacroEvaluator
             XmlNode OrderNode = CXMLHelper.ForcedGetNode(m_XMLDoc, MacroNode, XmlNodeType.Element, "Ordering");
             XmlNode PreviewNode = CXMLHelper.ForcedGetNode(m_XMLDoc, MacroNode, XmlNodeType.Element, "Preview");
 
-            bool bOK;
+            bool bMissing;
 
-            m_sMacroName = CXMLHelper.GetXMLAttribAsString(GenNode, "MacroName", "", out bOK);
-            m_sDescription = CXMLHelper.GetXMLNodeAsString(GenNode, "Description", "", out bOK);
+            m_sMacroName = CXMLHelper.GetXMLAttribAsString(GenNode, "MacroName", "", out bMissing);
+            m_sDescription = CXMLHelper.GetXMLNodeAsString(GenNode, "Description", "", out bMissing);
             XmlNode PrevNode = GenNode.SelectSingleNode("PreviewImage");
             if (PrevNode != null)
             {
@@ -443,8 +443,8 @@ namespace MacroEvaluator
                     continue;
                 
 
-                string sName = CXMLHelper.GetXMLAttribAsString(iNode, "Name", "", out bOK);
-                if (!bOK)
+                string sName = CXMLHelper.GetXMLAttribAsString(iNode, "Name", "", out bMissing);
+                if (!bMissing)
                 {
  
                     ElemLV = m_SegOrder.Items.Add(sName);

@@ -148,7 +148,7 @@ namespace MacroEvaluator
 		{
 			if (m_Terms.Count > 0)
 			{
-				CExpression cExpr = (CExpression)m_Terms[0];
+				CExpression cExpr = m_Terms[0];
 
 				if (cExpr.m_sExpr == "-")
 				{
@@ -167,7 +167,7 @@ namespace MacroEvaluator
         
 			for (I = 0; I < m_Terms.Count; I++)
 			{
-				cExpr = ((CExpression)m_Terms[I]);
+				cExpr = m_Terms[I];
 				if (cExpr.m_eExprType == EExpressionType.NPFunction)
 				{
 					cExpr.m_eExprType = EExpressionType.Function;
@@ -223,15 +223,15 @@ namespace MacroEvaluator
         
 			for (I = 0; I < m_Terms.Count; I++)
 			{
-				cExpr = ((CExpression)m_Terms[I]);
+				cExpr = m_Terms[I];
 				if (cExpr.m_eExprType == EExpressionType.Operator)
 				{
 					if (cExpr.m_sExpr == "*" || cExpr.m_sExpr == "/")
 					{
 						if (I < 1 || I + 1 >= m_Terms.Count) return false;
 
-						cPrev = (CExpression)m_Terms[I - 1];
-						cNext = (CExpression)m_Terms[I + 1];
+						cPrev = m_Terms[I - 1];
+						cNext = m_Terms[I + 1];
 
 						bAddToPrev = false;
 						if (cPrev.m_eExprType == EExpressionType.Function && cPrev.m_eFunction == EFunction.MUL && cExpr.m_sExpr == "*")
@@ -276,15 +276,15 @@ namespace MacroEvaluator
         
 			for (I = 0; I < m_Terms.Count; I++)
 			{
-				cExpr = ((CExpression)m_Terms[I]);
+				cExpr = m_Terms[I];
 				if (cExpr.m_eExprType == EExpressionType.Operator)
 				{
 					if (cExpr.m_sExpr == "+" || cExpr.m_sExpr == "-")
 					{
 						if (I < 1 || I + 1 >= m_Terms.Count) return false;
 
-						cPrev = (CExpression)m_Terms[I - 1];
-						cNext = (CExpression)m_Terms[I + 1];
+						cPrev = m_Terms[I - 1];
+						cNext = m_Terms[I + 1];
 
 						bAddToPrev = false;
 						if (cPrev.m_eExprType == EExpressionType.Function && cPrev.m_eFunction == EFunction.ADD && cExpr.m_sExpr == "+")
@@ -338,15 +338,15 @@ namespace MacroEvaluator
 			if (ParseGenericExpression(Eval) != EEvaluationStatus.Evaluated)
 				return EEvaluationStatus.Error;
 
-			EEvaluationStatus iEvalStatus = ((CExpression)m_Terms[0]).TryEvaluate(Eval);
-			m_dValue = ((CExpression)m_Terms[0]).m_dValue;
-			m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
-			return iEvalStatus;
+			EEvaluationStatus eEvalStatus = m_Terms[0].TryEvaluate(Eval);
+			m_dValue = m_Terms[0].m_dValue;
+			m_Dimension = m_Terms[0].m_Dimension;
+			return eEvalStatus;
 		}
 
 		EEvaluationStatus EvaluateVarExpression(CEvaluator Eval)
 		{
-			m_dValue = (Double)Eval.EvaluateSimpleTerm(m_sExpr, out bool bSuccess, out m_Dimension);
+			m_dValue = Eval.EvaluateSimpleTerm(m_sExpr, out bool bSuccess, out m_Dimension);
 			if (bSuccess)
 				return EEvaluationStatus.Evaluated;
 
@@ -367,8 +367,8 @@ namespace MacroEvaluator
 				case EFunction.NEG:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					m_dValue = -(((CExpression)m_Terms[0]).m_dValue);
-					m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
+					m_dValue = -m_Terms[0].m_dValue;
+					m_Dimension = m_Terms[0].m_Dimension;
 					return EEvaluationStatus.Evaluated;
 				case EFunction.ADD:
 					if (m_Terms.Count < 1)
@@ -407,7 +407,7 @@ namespace MacroEvaluator
 							m_Dimension = cTerm.m_Dimension;
 					}
 
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive && m_Dimension.Equal(MacEditConst.PredefUnitAngle))
 					{ 	// convert adaptive angle to rad
 						cExpr.m_dValue *= deg2rad;
@@ -416,7 +416,7 @@ namespace MacroEvaluator
 					m_dValue = cExpr.m_dValue;
 					for (I = 1; I < m_Terms.Count; I++)
 					{
-						cExpr = (CExpression)m_Terms[I];
+						cExpr = m_Terms[I];
 						if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive && m_Dimension.Equal(MacEditConst.PredefUnitAngle))
 						{ 	// convert adaptive angle to rad
 							cExpr.m_dValue *= deg2rad;
@@ -446,12 +446,12 @@ namespace MacroEvaluator
 				case EFunction.DIV:
 					if (m_Terms.Count < 1)
 						return EEvaluationStatus.Error;
-					m_dValue = ((CExpression)m_Terms[0]).m_dValue;
+					m_dValue = m_Terms[0].m_dValue;
 					
-					m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
+					m_Dimension = m_Terms[0].m_Dimension;
 					for (I = 1; I < m_Terms.Count; I++)
 					{
-						cExpr = (CExpression)m_Terms[I];
+						cExpr = m_Terms[I];
 						m_dValue /= cExpr.m_dValue;
 						if (cExpr.m_Dimension.m_eType == EDimensionType.Custom)
 						{
@@ -465,19 +465,19 @@ namespace MacroEvaluator
 				case EFunction.ABS:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					m_dValue = Math.Abs(((CExpression)m_Terms[0]).m_dValue);
-					m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
+					m_dValue = Math.Abs(m_Terms[0].m_dValue);
+					m_Dimension = m_Terms[0].m_Dimension;
 					return EEvaluationStatus.Evaluated;
 				case EFunction.SQR:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					m_dValue = ((CExpression)m_Terms[0]).m_dValue * ((CExpression)m_Terms[0]).m_dValue;
-					m_Dimension.Set(((CExpression)m_Terms[0]).m_Dimension.m_eType, 2* ((CExpression)m_Terms[0]).m_Dimension.m_iDist, 2 * ((CExpression)m_Terms[0]).m_Dimension.m_iAngle);
+					m_dValue = m_Terms[0].m_dValue * m_Terms[0].m_dValue;
+					m_Dimension.Set(m_Terms[0].m_Dimension.m_eType, 2* m_Terms[0].m_Dimension.m_iDist, 2 * m_Terms[0].m_Dimension.m_iAngle);
 					return EEvaluationStatus.Evaluated;
 				case EFunction.SQRT:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					SUnitDimension Dim = ((CExpression)m_Terms[0]).m_Dimension;
+					SUnitDimension Dim = m_Terms[0].m_Dimension;
 					m_Dimension.Set(Dim.m_eType, Dim.m_iDist/2, Dim.m_iAngle/2);
 					if (Dim.m_eType == EDimensionType.Custom)
 					{	
@@ -486,24 +486,24 @@ namespace MacroEvaluator
 						if (Dim.m_iAngle % 2 != 0)
 							return EEvaluationStatus.Error;
 					}
-					m_dValue = Math.Sqrt(((CExpression)m_Terms[0]).m_dValue);
+					m_dValue = Math.Sqrt(m_Terms[0].m_dValue);
 					return EEvaluationStatus.Evaluated;
 				case EFunction.LOG:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					m_dValue = Math.Log10(((CExpression)m_Terms[0]).m_dValue);
-					m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
+					m_dValue = Math.Log10(m_Terms[0].m_dValue);
+					m_Dimension = m_Terms[0].m_Dimension;
 					return EEvaluationStatus.Evaluated;
 				case EFunction.LN:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					m_dValue = Math.Log(((CExpression)m_Terms[0]).m_dValue);
-					m_Dimension = ((CExpression)m_Terms[0]).m_Dimension;
+					m_dValue = Math.Log(m_Terms[0].m_dValue);
+					m_Dimension = m_Terms[0].m_Dimension;
 					return EEvaluationStatus.Evaluated;
 				case EFunction.SIN:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitAngle))
 						return EEvaluationStatus.Error;
 					if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive)
@@ -517,7 +517,7 @@ namespace MacroEvaluator
 				case EFunction.COS:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitAngle))
 						return EEvaluationStatus.Error;
 					if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive)
@@ -531,7 +531,7 @@ namespace MacroEvaluator
 				case EFunction.TAN:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitAngle))
 						return EEvaluationStatus.Error;
 					if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive)
@@ -545,7 +545,7 @@ namespace MacroEvaluator
 				case EFunction.COTG:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitAngle))
 						return EEvaluationStatus.Error;
 					if (cExpr.m_Dimension.m_eType == EDimensionType.Adaptive)
@@ -559,7 +559,7 @@ namespace MacroEvaluator
 				case EFunction.ARCSIN:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitNone))
 						return EEvaluationStatus.Error;
 					m_dValue = Math.Asin(cExpr.m_dValue);
@@ -568,7 +568,7 @@ namespace MacroEvaluator
 				case EFunction.ARCCOS:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitNone))
 						return EEvaluationStatus.Error;
 					m_dValue = Math.Acos(cExpr.m_dValue);
@@ -577,7 +577,7 @@ namespace MacroEvaluator
 				case EFunction.ARCTAN:
 					if (m_Terms.Count != 1)
 						return EEvaluationStatus.Error;
-					cExpr = (CExpression)m_Terms[0];
+					cExpr = m_Terms[0];
 					if (!cExpr.m_Dimension.CheckConformity(MacEditConst.PredefUnitNone))
 						return EEvaluationStatus.Error;
 					m_dValue = Math.Atan(cExpr.m_dValue);
@@ -675,8 +675,8 @@ namespace MacroEvaluator
 			if (!base.Load(Parent))
 				return false;
 
-			bool bSuccess;
-			m_sExpr = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Value", "", out bSuccess);
+			bool bMissing;
+			m_sExpr = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Value", "", out bMissing);
 
 			return true;	// successfully loaded
 		}
