@@ -656,13 +656,13 @@ namespace MacroEvaluator
 
 			if ((Math.Abs(Math.Sin(m_dSlope))<0.7071067811865476)  ) // The Line is more horizontal
 			{
-				dT1=(MDC.m_dViewRect.Left -m_dX)/m_dAX ;
-				dT2=(MDC.m_dViewRect.Right -m_dX)/m_dAX ;
+				dT1=(MDC.m_ViewRect.Left -m_dX)/m_dAX ;
+				dT2=(MDC.m_ViewRect.Right -m_dX)/m_dAX ;
 			}
 			else // The Line is more vertical
 			{
-				dT1=(MDC.m_dViewRect.Top -m_dY)/m_dAY ;
-				dT2=(MDC.m_dViewRect.Bottom -m_dY)/m_dAY ;
+				dT1=(MDC.m_ViewRect.Top -m_dY)/m_dAY ;
+				dT2=(MDC.m_ViewRect.Bottom -m_dY)/m_dAY ;
 			}
 			dV1X=m_dAX*dT1+m_dX;
 			dV1Y=m_dAY*dT1+m_dY;

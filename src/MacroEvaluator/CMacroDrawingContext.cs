@@ -11,7 +11,7 @@ namespace MacroEvaluator {
     private double m_dOrigX;
     private double m_dOrigY;
     public double m_dScale;
-    public RectangleF m_dViewRect;
+    public RectangleF m_ViewRect;
     private int m_iVPortDimX;
     private int m_iVPortDimY;
     public Control m_DrawCtrl;
@@ -69,10 +69,10 @@ namespace MacroEvaluator {
       // View rectangle
       double dWidth = (double)m_iVPortDimX/m_dScale;
       double dHeight = (double)m_iVPortDimY/m_dScale;
-      m_dViewRect.X = (float)(m_dOrigX-dWidth/2.0);
-      m_dViewRect.Y = (float)(m_dOrigY+dHeight/2.0);
-      m_dViewRect.Width = (float)dWidth;
-      m_dViewRect.Height = (float)-dHeight;
+      m_ViewRect.X = (float)(m_dOrigX-dWidth/2.0);
+      m_ViewRect.Y = (float)(m_dOrigY+dHeight/2.0);
+      m_ViewRect.Width = (float)dWidth;
+      m_ViewRect.Height = (float)-dHeight;
     }
 
     public void Resize (int iXDim, int iYDim) {
@@ -194,19 +194,19 @@ namespace MacroEvaluator {
     }
 
     public bool Load (XmlNode Parent) {
-      bool bOK;
-      bool bAllOK;
-      bool bFieldOK;
+      bool bMissing;
+      bool bAllInvalid;
+      bool bFieldInvalid;
 
-      m_dOrigX = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "OriginX", 0.0, out bOK, out bAllOK);
-      m_dOrigY = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "OriginY", 0.0, out bOK, out bFieldOK);
-      bAllOK = bAllOK && bFieldOK;
-      m_dScale = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "Scale", 1000.0, out bOK, out bFieldOK);
-      bAllOK = bAllOK && bFieldOK;
+      m_dOrigX = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "OriginX", 0.0, out bMissing, out bAllInvalid);
+      m_dOrigY = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "OriginY", 0.0, out bMissing, out bFieldInvalid);
+      bAllInvalid = bAllInvalid && bFieldInvalid;
+      m_dScale = XMLHelper.CXMLHelper.GetXMLNodeAsDouble(Parent, "Scale", 1000.0, out bMissing, out bFieldInvalid);
+      bAllInvalid = bAllInvalid && bFieldInvalid;
 
       UpdateTranformationMatrix();
       
-      return bAllOK;
+      return bAllInvalid;
     }    
   }
 }
