@@ -398,7 +398,7 @@ namespace MacroEvaluator
             CLine RefLine = (CLine)Obj;
             m_dRadius = RefLine.GetPointDistance(m_dX, m_dY);
 
-            if(m_dRadius < 0.0001)
+            if(m_dRadius < MacEditConst.ZeroEps)
                 return EEvaluationStatus.Error;
 
             return EEvaluationStatus.Evaluated;
@@ -430,7 +430,7 @@ namespace MacroEvaluator
 
             // Calculate what is needed:
             double dDirDis = Math.Sqrt((RefCircle.m_dX - m_dX) * (RefCircle.m_dX - m_dX) + (RefCircle.m_dY - m_dY) * (RefCircle.m_dY - m_dY));
-            if (Math.Abs(dDirDis - RefCircle.m_dRadius) < 0.0001)
+            if (Math.Abs(dDirDis - RefCircle.m_dRadius) < MacEditConst.ZeroEps)
             {
                 m_dRadius = 2 * RefCircle.m_dRadius;
                 return EEvaluationStatus.Evaluated;
@@ -629,7 +629,7 @@ namespace MacroEvaluator
 
             m_dRadius = RefPt.GetPointDistance(m_dX, m_dY);
 
-            if (m_dRadius < 0.0001)
+            if (m_dRadius < MacEditConst.ZeroEps)
                 return EEvaluationStatus.Error;
 
             return EEvaluationStatus.Evaluated;
@@ -669,10 +669,10 @@ namespace MacroEvaluator
 
             // Check data
             double dDis = RefPt.GetDistance(new PointF((float)RefPt2.m_dX, (float)RefPt2.m_dY));
-            if (dDis < 0.0001)
+            if (dDis < MacEditConst.ZeroEps)
                 return EEvaluationStatus.Error;
 
-            if (dDis > (2 * m_dRadius + 0.0001))
+            if (dDis > (2 * m_dRadius + MacEditConst.ZeroEps))
                 return EEvaluationStatus.Error;
 
             // Calc now
@@ -864,7 +864,7 @@ namespace MacroEvaluator
             base.Load(Parent);
 
             string sTemp;
-            bool bOK;
+            bool bMissing;
             bool bError;
 
             if (m_ePlacement == EPlacementType.CirclePtRadius ||
@@ -872,55 +872,55 @@ namespace MacroEvaluator
                 m_ePlacement == EPlacementType.CirclePtCircle ||
                 m_ePlacement == EPlacementType.CirclePtPt)
             {
-                sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CenterX", "", out bOK);
+                sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CenterX", "", out bMissing);
                 m_sCenterX = new CExpression(sTemp);
-                sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CenterY", "", out bOK);
+                sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CenterY", "", out bMissing);
                 m_sCenterY = new CExpression(sTemp);
             }
 
             switch (m_ePlacement)
             {
                 case EPlacementType.CirclePtRadius:
-                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bOK);
+                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bMissing);
                     m_sRadius = new CExpression(sTemp);
                     break;
 
                 case EPlacementType.CirclePtLine:
-                    m_sTangLine = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Tangent", "", out bOK);
+                    m_sTangLine = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Tangent", "", out bMissing);
                     break;
 
                 case EPlacementType.CirclePtCircle:
-                    m_sTangCircle = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "TangentCircle", "", out bOK);
-                    m_iCenterCircleTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "TangentNo", 1, out bOK, out bError);
+                    m_sTangCircle = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "TangentCircle", "", out bMissing);
+                    m_iCenterCircleTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "TangentNo", 1, out bMissing, out bError);
                     break;
 
                 case EPlacementType.Circle2LinesRadius:
-                    m_sTangLine = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Line1", "", out bOK);
-                    m_sTangLine2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Line2", "", out bOK);
-                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bOK);
+                    m_sTangLine = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Line1", "", out bMissing);
+                    m_sTangLine2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Line2", "", out bMissing);
+                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bMissing);
                     m_sRadius = new CExpression(sTemp);
-                    m_i2LinesTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bOK, out bError);
+                    m_i2LinesTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bMissing, out bError);
                     break;
 
                 case EPlacementType.Circle2CirclesRadius:
-                    m_sTangCircle = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Circle1", "", out bOK);
-                    m_sTangCircle2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Circle2", "", out bOK);
-                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bOK);
+                    m_sTangCircle = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Circle1", "", out bMissing);
+                    m_sTangCircle2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Circle2", "", out bMissing);
+                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bMissing);
                     m_sRadius = new CExpression(sTemp);
-                    m_i2CirclesTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bOK, out bError);
+                    m_i2CirclesTangNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bMissing, out bError);
                     break;
 
                 case EPlacementType.CirclePtPt:
-                    m_sCirclePt = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint", "", out bOK);
+                    m_sCirclePt = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint", "", out bMissing);
                     break;
 
                 case EPlacementType.Circle2PtsRadius:
-                    m_sCirclePt = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint", "", out bOK);
-                    m_sCirclePt2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint2", "", out bOK);
-                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bOK);
+                    m_sCirclePt = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint", "", out bMissing);
+                    m_sCirclePt2 = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "CirclePoint2", "", out bMissing);
+                    sTemp = XMLHelper.CXMLHelper.GetXMLNodeAsString(Parent, "Radius", "", out bMissing);
                     m_sRadius = new CExpression(sTemp);
 
-                    m_i2PointsPlaceNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bOK, out bError);
+                    m_i2PointsPlaceNo = XMLHelper.CXMLHelper.GetXMLNodeAsInt(Parent, "PlacementNo", 1, out bMissing, out bError);
                     break;
             }
             return true;

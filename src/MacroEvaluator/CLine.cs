@@ -317,7 +317,7 @@ namespace MacroEvaluator
 			
 			// Determine points on the line
 			dDX=dX2-dX1; dDY=dY2-dY1;
-			if (Math.Abs(dDX)<0.0001 && Math.Abs(dDY)<0.0001) return EEvaluationStatus.Error;
+			if (Math.Abs(dDX)<MacEditConst.ZeroEps && Math.Abs(dDY)<MacEditConst.ZeroEps) return EEvaluationStatus.Error;
 
 			m_dSlope=Math.Atan2(dDY,dDX);
 			m_dAX=dDX; m_dAY=dDY;
@@ -416,7 +416,7 @@ namespace MacroEvaluator
 
 			dXC=pC.m_dX -dX; dYC=pC.m_dY -dY;
 			dDist=Math.Sqrt(dXC*dXC+dYC*dYC);
-			if (dDist+0.0001 < pC.m_dRadius) return EEvaluationStatus.Error;
+			if (dDist+MacEditConst.ZeroEps < pC.m_dRadius) return EEvaluationStatus.Error;
             
 			if (dDist<pC.m_dRadius) dDist=pC.m_dRadius; // To enbale touching for the strange cases
 
@@ -470,13 +470,13 @@ namespace MacroEvaluator
 			dCX1=C1.m_dX; dCY1=C1.m_dY;
 			dCX2=C2.m_dX; dCY2=C2.m_dY;
 			dDist=Math.Sqrt((dCX2-dCX1)*(dCX2-dCX1)+(dCY2-dCY1)*(dCY2-dCY1));
-			if (dDist<0.0001) return EEvaluationStatus.Error ; // Two identical circles
+			if (dDist<MacEditConst.ZeroEps) return EEvaluationStatus.Error ; // Two identical circles
 
 			double dR1=C1.m_dRadius; double dR2=C2.m_dRadius;
 			double dRAbsMax=Math.Abs(dR2-dR1);
-			if (dDist+0.0001<dRAbsMax) return EEvaluationStatus.Error; // No Solutions
+			if (dDist+MacEditConst.ZeroEps<dRAbsMax) return EEvaluationStatus.Error; // No Solutions
 
-			if (dRAbsMax<0.0001)
+			if (dRAbsMax<MacEditConst.ZeroEps)
 			{
 				// Both Circles of the same radius => take the simple solution
 				double dDXC,dDYC;
@@ -529,10 +529,10 @@ namespace MacroEvaluator
 			dCX1=C1.m_dX; dCY1=C1.m_dY;
 			dCX2=C2.m_dX; dCY2=C2.m_dY;
 			dDist=Math.Sqrt((dCX2-dCX1)*(dCX2-dCX1)+(dCY2-dCY1)*(dCY2-dCY1));
-			if (dDist<0.0001) return EEvaluationStatus.Error ; // Two identical circles
+			if (dDist<MacEditConst.ZeroEps) return EEvaluationStatus.Error ; // Two identical circles
 
 			double dR1=C1.m_dRadius; double dR2=C2.m_dRadius;
-			if ((dR1+dR2)>(dDist+0.0001)) return EEvaluationStatus.Error; // No Solutions
+			if ((dR1+dR2)>(dDist+MacEditConst.ZeroEps)) return EEvaluationStatus.Error; // No Solutions
 
             // X and Y offsets to get the virtual Circle threough which the Line should pass
 			double dXOff=(dR1*dCX2+dR2*dCX1)/(dR1+dR2); double dYOff=(dR1*dCY2+dR2*dCY1)/(dR1+dR2); 
@@ -654,7 +654,7 @@ namespace MacroEvaluator
 			// line and the Macro View Rectangle
 			double dV1X,dV1Y,dV2X,dV2Y,dT1,dT2;
 
-			if ((Math.Abs(Math.Sin(m_dSlope))<0.7071067811865476)  ) // The Line is more horizontal
+			if ((Math.Abs(Math.Sin(m_dSlope))<MacEditConst.Sin45)  ) // The Line is more horizontal
 			{
 				dT1=(MDC.m_ViewRect.Left -m_dX)/m_dAX ;
 				dT2=(MDC.m_ViewRect.Right -m_dX)/m_dAX ;
@@ -721,7 +721,7 @@ namespace MacroEvaluator
 
 		public override bool Load(XmlNode Parent)
 		{
-			bool bOK;
+			bool bMissing;
 			if (!base.Load(Parent)) 
 			{
 				return false;
@@ -732,40 +732,40 @@ namespace MacroEvaluator
 				m_ePlacement==EPlacementType.LinePtAngleLine||
 				m_ePlacement==EPlacementType.LinePtCircle)
 			{
-				m_sXPos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"X","",out bOK));
-				m_sYPos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Y","",out bOK));
+				m_sXPos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"X","",out bMissing));
+				m_sYPos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Y","",out bMissing));
 			}
-			bool bErrCase2,bErrCase3;
+			bool bInvalidFormat;
 
 			switch (m_ePlacement)
 			{
 				case EPlacementType.Line2Pts:			
-				    m_sX2Pos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"X2","",out bOK));
-					m_sY2Pos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Y2","",out bOK));
+				    m_sX2Pos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"X2","",out bMissing));
+					m_sY2Pos=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Y2","",out bMissing));
 					break;
 				case EPlacementType.LinePtAngle:
-				    m_sAngle=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Slope","",out bOK));
+				    m_sAngle=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Slope","",out bMissing));
 					break;
 				case EPlacementType.LinePtAngleLine:
-				    m_sRefLine=CXMLHelper.GetXMLNodeAsString(Parent,"ReferenceLine","",out bOK);
-					m_sAngle=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Angle","",out bOK));
+				    m_sRefLine=CXMLHelper.GetXMLNodeAsString(Parent,"ReferenceLine","",out bMissing);
+					m_sAngle=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Angle","",out bMissing));
 					break;
 				case EPlacementType.LinePtCircle:
-				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bOK);
-				    m_iTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bOK,out bErrCase2);
-					if (bErrCase2) {return false;}
+				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bMissing);
+				    m_iTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bMissing,out bInvalidFormat);
+					if (bInvalidFormat) {return false;}
 
 					break;
 				case EPlacementType.Line2Circles:
-				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bOK);
-				    m_sTangCircle2=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle2","",out bOK);
-					m_iCircCircTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bOK,out bErrCase3);
-					if (bErrCase3) {return false;}
+				    m_sTangCircle=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle","",out bMissing);
+				    m_sTangCircle2=CXMLHelper.GetXMLNodeAsString(Parent,"TangentCircle2","",out bMissing);
+					m_iCircCircTangentNo=CXMLHelper.GetXMLNodeAsInt(Parent,"TangentNo",1,out bMissing,out bInvalidFormat);
+					if (bInvalidFormat) {return false;}
 
 					break;
 				case EPlacementType.LineDistLine:
-				    m_sRefLine=CXMLHelper.GetXMLNodeAsString(Parent,"ReferenceLine","",out bOK);
-					m_sDist=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Distance","",out bOK));
+				    m_sRefLine=CXMLHelper.GetXMLNodeAsString(Parent,"ReferenceLine","",out bMissing);
+					m_sDist=new CExpression(CXMLHelper.GetXMLNodeAsString(Parent,"Distance","",out bMissing));
 					break;
 			}
 			return true ;

@@ -532,11 +532,11 @@ namespace MacroEvaluator
         {
             double d = Math.Sqrt((C2.m_dX-C1.m_dX) * (C2.m_dX-C1.m_dX) + (C2.m_dY-C1.m_dY) * (C2.m_dY-C1.m_dY));
 	    
-            if(d < 0.0001)   // circles are concentric
+            if(d < MacEditConst.ZeroEps)   // circles are concentric
                 return EEvaluationStatus.Error;
-            if(d > (C1.m_dRadius + C2.m_dRadius + 0.0001))   // circles don't intersect
+            if(d > (C1.m_dRadius + C2.m_dRadius + MacEditConst.ZeroEps))   // circles don't intersect
                 return EEvaluationStatus.Error;
-            if(d < Math.Abs(C1.m_dRadius-C2.m_dRadius) - 0.0001)
+            if(d < Math.Abs(C1.m_dRadius-C2.m_dRadius) - MacEditConst.ZeroEps)
                 return EEvaluationStatus.Error;
 
             double a = (C1.m_dRadius*C1.m_dRadius - C2.m_dRadius*C2.m_dRadius + d*d)/(2.0*d);
@@ -617,8 +617,8 @@ namespace MacroEvaluator
             if(!bRet)
                 return EEvaluationStatus.Error;
 	    
-            if(Math.Abs(BasePt.m_dX-Circle.m_dX) < 0.0001 &&
-                Math.Abs(BasePt.m_dY-Circle.m_dY) < 0.0001)   // base point lies on the circle centre
+            if(Math.Abs(BasePt.m_dX-Circle.m_dX) < MacEditConst.ZeroEps &&
+                Math.Abs(BasePt.m_dY-Circle.m_dY) < MacEditConst.ZeroEps)   // base point lies on the circle centre
                 return EEvaluationStatus.Error;
 	    
             double dAngle = Math.Atan2(BasePt.m_dY-Circle.m_dY, BasePt.m_dX-Circle.m_dX);
@@ -790,59 +790,59 @@ namespace MacroEvaluator
             if(!base.Load(Parent))
                 return false;
 	    
-            bool b1, b2;
+            bool bMissing, bInvalidFormat;
             switch(m_ePlacement)
             {
                 case EPlacementType.RefPtCoord:
-                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "X", "", out b1));
-                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Y", "", out b1));
+                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "X", "", out bMissing));
+                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Y", "", out bMissing));
                     break;
 
                 case EPlacementType.RefPtCarthOfs:
-                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointX", "", out b1));
-                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointY", "", out b1));
-                    m_sXOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "DeltaX", "", out b1));
-                    m_sYOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "DeltaY", "", out b1));
+                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointX", "", out bMissing));
+                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointY", "", out bMissing));
+                    m_sXOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "DeltaX", "", out bMissing));
+                    m_sYOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "DeltaY", "", out bMissing));
                     break;
 
                 case EPlacementType.RefPtPolarOfs:
-                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointX", "", out b1));
-                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointY", "", out b1));
-                    m_sAngleOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Angle", "", out b1));
-                    m_sDistOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Distance", "", out b1));
+                    m_sXPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointX", "", out bMissing));
+                    m_sYPos = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "BasePointY", "", out bMissing));
+                    m_sAngleOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Angle", "", out bMissing));
+                    m_sDistOfs = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Distance", "", out bMissing));
                     break;
 
                 case EPlacementType.RefPtLineLine:
-                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out b1);
-                    m_sIntersectLine = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingLine", "", out b1);
+                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out bMissing);
+                    m_sIntersectLine = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingLine", "", out bMissing);
                     break;
 
                 case EPlacementType.RefPtLineCircle:
-                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out b1);
-                    m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out b1);
-                    m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out b1, out b2);
-                    if(b2)
+                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out bMissing);
+                    m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out bMissing);
+                    m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out bMissing, out bInvalidFormat);
+                    if(bInvalidFormat)
                         return false;
                     break;
 
                 case EPlacementType.RefPtLinePtDist:
-                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out b1);
-                    m_sBasePtName = CXMLHelper.GetXMLNodeAsString(Parent, "BasePoint", "", out b1);
-                    m_sBaseDistance = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Distance", "", out b1));
+                    m_sBaseLine = CXMLHelper.GetXMLNodeAsString(Parent, "BaseLine", "", out bMissing);
+                    m_sBasePtName = CXMLHelper.GetXMLNodeAsString(Parent, "BasePoint", "", out bMissing);
+                    m_sBaseDistance = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "Distance", "", out bMissing));
                     break;
 
                 case EPlacementType.RefPtCircleCircle:
-                    m_sBaseCircle = CXMLHelper.GetXMLNodeAsString(Parent, "BaseCircle", "", out b1);
-                    m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out b1);
-                    m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out b1, out b2);
-                    if(b2)
+                    m_sBaseCircle = CXMLHelper.GetXMLNodeAsString(Parent, "BaseCircle", "", out bMissing);
+                    m_sIntersectCircle = CXMLHelper.GetXMLNodeAsString(Parent, "IntersectingCircle", "", out bMissing);
+                    m_iIntersectNo = CXMLHelper.GetXMLNodeAsInt(Parent, "IntersectNo", 1, out bMissing, out bInvalidFormat);
+                    if(bInvalidFormat)
                         return false;
                     break;
 
                 case EPlacementType.RefPtCirclePtArc:
-                    m_sBaseCircle = CXMLHelper.GetXMLNodeAsString(Parent, "BaseCircle", "", out b1);
-                    m_sBasePtName = CXMLHelper.GetXMLNodeAsString(Parent, "BasePoint", "", out b1);
-                    m_sAngleDistance = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "AngleDistance", "", out b1));
+                    m_sBaseCircle = CXMLHelper.GetXMLNodeAsString(Parent, "BaseCircle", "", out bMissing);
+                    m_sBasePtName = CXMLHelper.GetXMLNodeAsString(Parent, "BasePoint", "", out bMissing);
+                    m_sAngleDistance = new CExpression(CXMLHelper.GetXMLNodeAsString(Parent, "AngleDistance", "", out bMissing));
                     break;
             }
             return true;

@@ -343,19 +343,19 @@ namespace MacroEvaluator
 
 		private EEvaluationStatus EvaluatePoint2PointSegment(CEvaluator Eval, CReferencePoint StartPt, CReferencePoint EndPt)
 		{
-			double		dX1Abs, dY1Abs;
+			double		dDX, dDY;
 
 			m_dX1 = StartPt.m_dX;
 			m_dY1 = StartPt.m_dY;
 			m_dX2 = EndPt.m_dX;
 			m_dY2 = EndPt.m_dY;
 
-			dX1Abs = m_dX2 - m_dX1;
-			dY1Abs = m_dY2 - m_dY1;
-			if ((Math.Abs(dX1Abs) < 0.0001) && (Math.Abs(dY1Abs) < 0.0001))
+			dDX = m_dX2 - m_dX1;
+			dDY = m_dY2 - m_dY1;
+			if ((Math.Abs(dDX) < MacEditConst.ZeroEps) && (Math.Abs(dDY) < MacEditConst.ZeroEps))
 				return EEvaluationStatus.Error;
 
-			m_dTanAngle = (180 / Math.PI) * Math.Atan2(dY1Abs, dX1Abs);
+			m_dTanAngle = (180 / Math.PI) * Math.Atan2(dDY, dDX);
 			return EEvaluationStatus.Evaluated;
 		}
 		
@@ -382,7 +382,7 @@ namespace MacroEvaluator
 				return EEvaluationStatus.Error;
 
 			// Evaluation of the start point
-			if ((Math.Abs(StartPt.m_dX - C.m_dX) < 0.0001) && (Math.Abs(StartPt.m_dY - C.m_dY) < 0.0001))
+			if ((Math.Abs(StartPt.m_dX - C.m_dX) < MacEditConst.ZeroEps) && (Math.Abs(StartPt.m_dY - C.m_dY) < MacEditConst.ZeroEps))
 				return EEvaluationStatus.Error;
 			
 			m_dT1		= Math.Atan2(StartPt.m_dY - C.m_dY, StartPt.m_dX - C.m_dX);
@@ -390,7 +390,7 @@ namespace MacroEvaluator
 			m_dY1		= C.m_dY + C.m_dRadius * Math.Sin(m_dT1);
 
 			// Evaluation of the end point
-			if ((Math.Abs(EndPt.m_dX - C.m_dX) < 0.0001) && (Math.Abs(EndPt.m_dY - C.m_dY) < 0.0001))
+			if ((Math.Abs(EndPt.m_dX - C.m_dX) < MacEditConst.ZeroEps) && (Math.Abs(EndPt.m_dY - C.m_dY) < MacEditConst.ZeroEps))
 				return EEvaluationStatus.Error;
 			
 			m_dT2		= Math.Atan2(EndPt.m_dY - C.m_dY, EndPt.m_dX - C.m_dX);
@@ -424,7 +424,7 @@ namespace MacroEvaluator
 		{
 			double	dX, dY;
 
-			if ((Math.Abs(m_dX1 - m_dX2) < 0.0001) && (Math.Abs(m_dY1 - m_dY2) < 0.0001))
+			if ((Math.Abs(m_dX1 - m_dX2) < MacEditConst.ZeroEps) && (Math.Abs(m_dY1 - m_dY2) < MacEditConst.ZeroEps))
 				return EEvaluationStatus.Error;
 
 			dX = m_dX2 - m_dX1;
@@ -595,7 +595,7 @@ namespace MacroEvaluator
 
 			dCenterDist	= Math.Sqrt(x_xc*x_xc + y_yc*y_yc);
 
-			if (dCenterDist < 0.0001)
+			if (dCenterDist < MacEditConst.ZeroEps)
 				return m_dArcRadius;
 
 			dAngle		= Math.Atan2((Pt.Y - m_dArcCenterY), (Pt.X - m_dArcCenterX));
@@ -784,7 +784,7 @@ namespace MacroEvaluator
 			}
 
 			// Draw an arrow at the end of the segment
-			if ((Math.Abs(m_dX2 - m_dX1) > 0.0001) || (Math.Abs(m_dY2 - m_dY1) > 0.0001) || (m_eSegType == ESegmentType.Arc))
+			if ((Math.Abs(m_dX2 - m_dX1) > MacEditConst.ZeroEps) || (Math.Abs(m_dY2 - m_dY1) > MacEditConst.ZeroEps) || (m_eSegType == ESegmentType.Arc))
 			{
 				Matrix	TransMatrix = new Matrix();
 
@@ -910,15 +910,15 @@ namespace MacroEvaluator
 			if (!base.Load(Parent))
 				return false;
 
-			bool bRes;
+			bool bMissing;
 
-			m_sBaseObject	= CXMLHelper.GetXMLNodeAsString(Parent, "BaseObject", "", out bRes);
-			m_sStartPt		= CXMLHelper.GetXMLNodeAsString(Parent, "StartPoint", "", out bRes);
-			m_sEndPt		= CXMLHelper.GetXMLNodeAsString(Parent, "EndPoint", "", out bRes);
+			m_sBaseObject	= CXMLHelper.GetXMLNodeAsString(Parent, "BaseObject", "", out bMissing);
+			m_sStartPt		= CXMLHelper.GetXMLNodeAsString(Parent, "StartPoint", "", out bMissing);
+			m_sEndPt		= CXMLHelper.GetXMLNodeAsString(Parent, "EndPoint", "", out bMissing);
 
 			string	sVal;
 			
-			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Flame", "", out bRes);
+			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Flame", "", out bMissing);
 			if (String.Compare(sVal, "on", true) == 0)
 				m_bFlame = true;
 			else
@@ -927,10 +927,10 @@ namespace MacroEvaluator
 			else
 				return false;
 
-			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Direction", "", out bRes);
+			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Direction", "", out bMissing);
 			m_eDirection	= Str2Direction(sVal);
 			
-			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Compensation", "", out bRes);
+			sVal			= CXMLHelper.GetXMLNodeAsString(Parent, "Compensation", "", out bMissing);
 			m_eCompensation	= Str2Compensation(sVal);
 
 			return true;
