@@ -19,6 +19,6 @@ namespace MacEdit
             Real = 1,
         }
 
-        private delegate void PlayBurnSegmentCallback(int iAction);
+        private delegate void PlayBurnSegmentCallback(int iItem);
     }
 }

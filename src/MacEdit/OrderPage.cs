@@ -304,18 +304,18 @@ namespace MacEdit
 			return -1;
 		}
 
-		// Selects the ordered item iAction, past the last one ends the playing
-		private void PlayBurnSegment(int iAction)
+		// Selects the ordered item iItem, past the last one ends the playing
+		private void PlayBurnSegment(int iItem)
 		{
 			// a call of a thread already stopped
 			if (m_PlayBurningThread == null)
 				return;
 
-			if (iAction < SegOrderView.Items.Count)
+			if (iItem < SegOrderView.Items.Count)
 			{
 				SegOrderView.SelectedItems.Clear();
-				SegOrderView.Items[iAction].Selected = true;
-				SegOrderView.Items[iAction].EnsureVisible();
+				SegOrderView.Items[iItem].Selected = true;
+				SegOrderView.Items[iItem].EnsureVisible();
 			}
 			else
 				PlayBurnChBox.Checked = false;
