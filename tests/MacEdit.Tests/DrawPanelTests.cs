@@ -116,8 +116,8 @@ namespace MacEdit.Tests
 				Assert.Empty(FormDriver.Answering(DialogResult.OK, () => Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 100, 0))));
 				Assert.Equal("RefPoint02.X", XBox.Text);
 				Assert.Equal("RefPoint02.Y", YBox.Text);
-				Assert.Equal(100.0, (Eval.GetObject("RefPoint05") as CReferencePoint).m_dX, 6);
-				Assert.Equal(0.0, (Eval.GetObject("RefPoint05") as CReferencePoint).m_dY, 6);
+				Assert.Equal(100.0, Eval.GetObject("RefPoint05").m_dX, 6);
+				Assert.Equal(0.0, Eval.GetObject("RefPoint05").m_dY, 6);
 
 				// radius box in edit: a right click on a segment offers its lengths, not its angle
 				Mouse(F, "DrawPan_MouseDown", At(F, MouseButtons.Left, 100 - 35.36, -35.36));

@@ -42,7 +42,7 @@ namespace MacEdit.Tests
 		{
 			List<string> L = new List<string>();
 			foreach (ListViewItem LVI in FormDriver.Get<ListView>(Form, "SegOrderView").Items)
-				L.Add(Convert.ToInt32(LVI.Tag) == 0 ? "v" : LVI.Text);
+				L.Add(Convert.ToInt32(LVI.Tag) == (int)MainForm.ESegmentOrderType.Virtual ? "v" : LVI.Text);
 			return String.Join(" ", L.ToArray());
 		}
 
@@ -109,7 +109,7 @@ namespace MacEdit.Tests
 
 				// played to the end: each item selected in turn, then the box unchecks itself
 				List<string> Played = new List<string>();
-				View.ItemSelectionChanged += (s, e) => { if (e.IsSelected) Played.Add(Convert.ToInt32(e.Item.Tag) == 0 ? "v" : e.Item.Text); };
+				View.ItemSelectionChanged += (s, e) => { if (e.IsSelected) Played.Add(Convert.ToInt32(e.Item.Tag) == (int)MainForm.ESegmentOrderType.Virtual ? "v" : e.Item.Text); };
 				PlayBox.Checked = true;
 				Assert.Equal(1, PlayBox.ImageIndex);
 				Pump(() => !PlayBox.Checked);
@@ -221,7 +221,7 @@ namespace MacEdit.Tests
 				{
 					View.Items.Clear();
 					foreach (string s in sItems.Split(' '))
-						View.Items.Add(new ListViewItem(new string[] { s, "", "" })).Tag = (s == "v") ? 0 : 1;
+						View.Items.Add(new ListViewItem(new string[] { s, "", "" })).Tag = (s == "v") ? (int)MainForm.ESegmentOrderType.Virtual : (int)MainForm.ESegmentOrderType.Real;
 					FormDriver.Call(Form, "OrderPage_Enter", null, EventArgs.Empty);
 				};
 

@@ -69,7 +69,7 @@ namespace MacEdit.Tests
 		// Names of the segments and real order items
 		static string Names(ListView LV)
 		{
-			return String.Join(",", LV.Items.Cast<ListViewItem>().Where(LVI => !(LVI.Tag is int) || (int)LVI.Tag == 1).Select(LVI => LVI.Text));
+			return String.Join(",", LV.Items.Cast<ListViewItem>().Where(LVI => !(LVI.Tag is int) || (int)LVI.Tag == (int)MainForm.ESegmentOrderType.Real).Select(LVI => LVI.Text));
 		}
 
 		static string Images(ListView LV)
