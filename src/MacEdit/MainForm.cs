@@ -677,7 +677,7 @@ namespace MacEdit
 		void ExportParameterList(String sFile)
 		{
 			string					str;
-			CParameter				NewParam;
+			CParameter				Param;
 			FileStream				ParamsStream;
 
 			ParamsStream = new FileStream(sFile, FileMode.Create);
@@ -688,9 +688,9 @@ namespace MacEdit
 			writer.Write("Parameter\tDefVal\tUnit\r\n");
 			foreach (ListViewItem Item in ParamsView.Items)
 			{
-				NewParam = (CParameter) Item.Tag;
+				Param = (CParameter) Item.Tag;
 
-				str = String.Format("{0}\t{1}\t{2}\r\n", NewParam.m_sName, NewParam.m_sDefVal.m_sExpr, CParameter.GetUnitShortCut(NewParam.m_eUnit));
+				str = String.Format("{0}\t{1}\t{2}\r\n", Param.m_sName, Param.m_sDefVal.m_sExpr, CParameter.GetUnitShortCut(Param.m_eUnit));
 				writer.Write(str);
 			}
 			writer.Close();
